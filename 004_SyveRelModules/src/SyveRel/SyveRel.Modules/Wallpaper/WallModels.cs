@@ -1,0 +1,3 @@
+namespace SyveRel.Modules.Wallpaper;
+
+public enum WallSource { Bundled, Imported, Downloaded }
