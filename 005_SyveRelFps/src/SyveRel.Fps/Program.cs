@@ -28,7 +28,7 @@ internal static class Program {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true
         };
         try { _pm = Process.Start(psi)!; } catch (Exception e) { sw.WriteLine("ERR " + e.Message); return 5; }
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => Shutdown();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { _pm.Kill(); } catch { } };   // Shutdown() here would call Environment.Exit inside ProcessExit and hang
 
         var agg = new Dictionary<int, (string App, int Frames, double Ms)>();
         var hist = new Dictionary<int, Queue<(DateTime T, int Frames, double Ms)>>();   // rolling 5 s window per PID
