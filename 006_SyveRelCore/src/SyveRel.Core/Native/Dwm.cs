@@ -1,0 +1,21 @@
+using System.Runtime.InteropServices;
+
+namespace SyveRel.Core.Native;
+
+/// <summary>dwmapi.dll: window attributes drawn by the desktop window manager.</summary>
+public static class Dwm
+{
+    public const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
+    public const int DWMWA_WINDOW_CORNER_PREFERENCE = 33;
+    public const int DWMWA_BORDER_COLOR = 34;
+    public const int DWMWA_CAPTION_COLOR = 35;
+    public const int DWMWA_TEXT_COLOR = 36;
+    public const int DWMWA_SYSTEMBACKDROP_TYPE = 38;
+    /// <summary>Colour value that puts a border/caption/text colour back to the system default.</summary>
+    public const int DWMWA_COLOR_DEFAULT = unchecked((int)0xFFFFFFFF);
+
+    [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(nint h, int attribute, ref int value, int size);
+
+    /// <summary>Sets an int-sized attribute; returns the HRESULT.</summary>
+    public static int SetInt(nint h, int attribute, int value) => DwmSetWindowAttribute(h, attribute, ref value, sizeof(int));
+}

@@ -1,0 +1,31 @@
+using System.Runtime.InteropServices;
+
+namespace SyveRel.Core.Native;
+
+[StructLayout(LayoutKind.Sequential)]
+public struct RECT
+{
+    public int Left, Top, Right, Bottom;
+
+    public RECT(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
+
+    public readonly int Width => Right - Left;
+    public readonly int Height => Bottom - Top;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+public struct POINT
+{
+    public int X, Y;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+public struct APPBARDATA
+{
+    public int cbSize;
+    public nint hWnd;
+    public uint uCallbackMessage;
+    public uint uEdge;
+    public RECT rc;
+    public nint lParam;
+}
