@@ -48,9 +48,26 @@ float4 PS(VSOut i) : SV_Target {
   return float4(saturate(c), 1); }
 """;
 
+    public Gpu()
+    {
+        D3D11.D3D11CreateDevice(nint.Zero, DriverType.Hardware, DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport,
+            [FeatureLevel.Level_11_1, FeatureLevel.Level_11_0], out Device, out Context).CheckError();
+        using (var mt = Device.QueryInterface<ID3D11Multithread>()) mt.SetMultithreadProtected(true);   // the video engine decodes on its own threads
+        using (var dxgiDevice = Device.QueryInterface<IDXGIDevice>())
+        using (var adapter = dxgiDevice.GetAdapter())
+            Factory = adapter.GetParent<IDXGIFactory2>();
+        Vortice.MediaFoundation.MediaFactory.MFStartup().CheckError();
+        DxgiManager = Vortice.MediaFoundation.MediaFactory.MFCreateDXGIDeviceManager();
+        DxgiManager.ResetDevice(Device).CheckError();
+        Vs = Device.CreateVertexShader(Vortice.D3DCompiler.Compiler.Compile(Hlsl, "VS", "wallpaper.hlsl", "vs_5_0").Span);
+        Ps = Device.CreatePixelShader(Vortice.D3DCompiler.Compiler.Compile(Hlsl, "PS", "wallpaper.hlsl", "ps_5_0").Span);
+        Sampler = Device.CreateSamplerState(SamplerDescription.LinearClamp);
+        Params = Device.CreateBuffer((uint)System.Runtime.InteropServices.Marshal.SizeOf<ShaderParams>(), BindFlags.ConstantBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write);
+    }
+
     public unsafe void SetParams(in ShaderParams p)
     {
-        MappedSubresource map = Context.Map(Params, MapMode.WriteDiscard, MapFlags.None);
+        MappedSubresource map = Context.Map(Params, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
         *(ShaderParams*)map.DataPointer = p;
         Context.Unmap(Params, 0);
     }

@@ -90,7 +90,7 @@ internal class Screen : IDisposable
             ID3D11ShaderResourceView src = _frameSrv!;
             if (lod > 0.01f)
             {
-                ctx.CopySubresourceRegion(_mipTex!, 0, 0, 0, 0, _frameTex);
+                ctx.CopySubresourceRegion(_mipTex!, 0, 0, 0, 0, _frameTex, 0);
                 ctx.GenerateMips(_mipSrv!);
                 src = _mipSrv!;
             }

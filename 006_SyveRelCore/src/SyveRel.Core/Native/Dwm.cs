@@ -5,6 +5,7 @@ namespace SyveRel.Core.Native;
 /// <summary>dwmapi.dll: window attributes drawn by the desktop window manager.</summary>
 public static class Dwm
 {
+    private const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
     public const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
     public const int DWMWA_WINDOW_CORNER_PREFERENCE = 33;
     public const int DWMWA_BORDER_COLOR = 34;
@@ -15,7 +16,17 @@ public static class Dwm
     public const int DWMWA_COLOR_DEFAULT = unchecked((int)0xFFFFFFFF);
 
     [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(nint h, int attribute, ref int value, int size);
+    [DllImport("dwmapi.dll")] private static extern int DwmGetWindowAttribute(nint h, int attribute, out RECT value, int size);
 
     /// <summary>Sets an int-sized attribute; returns the HRESULT.</summary>
     public static int SetInt(nint h, int attribute, int value) => DwmSetWindowAttribute(h, attribute, ref value, sizeof(int));
+
+    /// <summary>The visible frame of a window (without the invisible resize borders); the window rectangle when DWM cannot tell.</summary>
+    public static RECT FrameBounds(nint h)
+    {
+        if (DwmGetWindowAttribute(h, DWMWA_EXTENDED_FRAME_BOUNDS, out RECT r, Marshal.SizeOf<RECT>()) == 0) return r;
+        r = default;
+        User32.GetWindowRect(h, ref r);
+        return r;
+    }
 }
