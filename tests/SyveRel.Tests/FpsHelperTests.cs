@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Text.Json;
+using SyveRel.Core;
+using SyveRel.Modules.Overlay;
 
 namespace SyveRel.Tests;
 
@@ -34,12 +36,9 @@ public class FpsHelperTests
         Assert.NotEmpty(lines);
         foreach (var line in lines)
         {
-            var r = JsonDocument.Parse(line).RootElement;
-            Assert.Equal(4242, r.GetProperty("pid").GetInt32());
-            Assert.Equal("game.exe", r.GetProperty("app").GetString());
-            Assert.Equal(50.0, r.GetProperty("fps").GetDouble());
-            Assert.Equal(50.0, r.GetProperty("avgFps").GetDouble());
-            Assert.Equal(20.0, r.GetProperty("frameTimeMs").GetDouble());
+            // read as the FPS module reads it
+            var r = JsonSerializer.Deserialize<FpsReading>(line, JsonStore.Options)!;
+            Assert.Equal((4242, "game.exe", 50.0, 50.0, 20.0), (r.Pid, r.App, r.Fps, r.AvgFps, r.FrameTimeMs));
         }
         File.Delete(capture);
     }

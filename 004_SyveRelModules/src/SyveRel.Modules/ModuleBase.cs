@@ -95,4 +95,7 @@ public abstract class ClientModule
 
     /// <summary>Reset this module's own settings to defaults.</summary>
     public abstract void ResetSettings();
+
+    /// <summary>Hook for a module to adjust its default settings.</summary>
+    protected virtual void ConfigureDefaults() { }
 }

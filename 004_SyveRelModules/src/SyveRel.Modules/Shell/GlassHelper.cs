@@ -10,6 +10,16 @@ public static class GlassHelper
 {
     public static bool Supported => Environment.OSVersion.Version.Build >= 22621;   // Windows 11 22H2+
 
+    /// <summary>Client window backdrop, as its DWMWA_SYSTEMBACKDROP_TYPE value.</summary>
+    public enum AccentMode { Off = 1, AcrylicBlur = 3 }
+
+    /// <summary>Dock backdrop, as its DWMWA_SYSTEMBACKDROP_TYPE value (the transient, acrylic backdrop).</summary>
+    public enum DwmblurbehindEffect { HostedBackdrop = 3 }
+
+    public static void Enable(Window w, AccentMode mode, bool dark) => Enable(w, (int)mode, dark);
+
+    public static void Enable(Window w, DwmblurbehindEffect effect, bool dark) => Enable(w, (int)effect, dark);
+
     public static void Enable(Window w, int backdrop, bool dark)
     {
         nint h = new WindowInteropHelper(w).Handle;

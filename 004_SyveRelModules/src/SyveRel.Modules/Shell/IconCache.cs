@@ -29,8 +29,8 @@ public static class IconCache
     {
         if (!string.IsNullOrEmpty(exePath) && Cache.TryGetValue(exePath, out var cached) && cached != null) return cached;
         nint big = 0;
-        User32.SendMessageTimeoutW(hwnd, User32.WM_GETICON, 1, 0, User32.SMTO_ABORTIFHUNG, 100, ref big);
-        if (big == 0) User32.SendMessageTimeoutW(hwnd, User32.WM_GETICON, 2, 0, User32.SMTO_ABORTIFHUNG, 100, ref big);
+        User32.SendMessageTimeoutW(hwnd, User32.WM_GETICON, 1, 0, User32.SMTO_ABORTIFHUNG, 100, out big);
+        if (big == 0) User32.SendMessageTimeoutW(hwnd, User32.WM_GETICON, 2, 0, User32.SMTO_ABORTIFHUNG, 100, out big);
         if (big == 0) big = User32.GetClassLongPtr(hwnd, User32.GCLP_HICON);
         ImageSource? src = null;
         if (!string.IsNullOrEmpty(exePath)) src = ForFile(exePath);            // exe's own (usually bigger) icon first

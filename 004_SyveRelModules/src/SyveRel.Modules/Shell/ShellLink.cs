@@ -20,6 +20,10 @@ public static partial class ShellLink
         catch { return null; }
     }
 
+    /// <summary>CLSID_ShellLink.</summary>
+    [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+    private class CShellLink { }
+
     [ComImport, Guid("0000010b-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IPersistFile
     {

@@ -6,6 +6,7 @@ namespace SyveRel.Core.Native;
 public static class Dwm
 {
     private const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
+    private const int DWMWA_CLOAKED = 14;
     public const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
     public const int DWMWA_WINDOW_CORNER_PREFERENCE = 33;
     public const int DWMWA_BORDER_COLOR = 34;
@@ -15,7 +16,12 @@ public static class Dwm
     /// <summary>Colour value that puts a border/caption/text colour back to the system default.</summary>
     public const int DWMWA_COLOR_DEFAULT = unchecked((int)0xFFFFFFFF);
 
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MARGINS { public int L, R, T, B; }
+
+    [DllImport("dwmapi.dll")] public static extern int DwmExtendFrameIntoClientArea(nint h, ref MARGINS m);
     [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(nint h, int attribute, ref int value, int size);
+    [DllImport("dwmapi.dll", EntryPoint = "DwmGetWindowAttribute")] private static extern int DwmGetWindowAttributeInt(nint h, int attribute, out int value, int size);
     [DllImport("dwmapi.dll")] private static extern int DwmGetWindowAttribute(nint h, int attribute, out RECT value, int size);
 
     /// <summary>Sets an int-sized attribute; returns the HRESULT.</summary>
@@ -29,4 +35,7 @@ public static class Dwm
         User32.GetWindowRect(h, ref r);
         return r;
     }
+
+    /// <summary>Hidden by DWM (a suspended UWP app, a window on another virtual desktop).</summary>
+    public static bool IsCloaked(nint h) => DwmGetWindowAttributeInt(h, DWMWA_CLOAKED, out int cloaked, sizeof(int)) == 0 && cloaked != 0;
 }

@@ -21,6 +21,20 @@ public static class Kernel32
     }
 
     [StructLayout(LayoutKind.Sequential)]
+    public struct MEMORYSTATUSEX
+    {
+        public uint dwLength;
+        public uint dwMemoryLoad;
+        public ulong ullTotalPhys;
+        public ulong ullAvailPhys;
+        public ulong ullTotalPageFile;
+        public ulong ullAvailPageFile;
+        public ulong ullTotalVirtual;
+        public ulong ullAvailVirtual;
+        public ulong ullAvailExtendedVirtual;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
     public struct PROCESS_MEMORY_COUNTERS_EX
     {
         public uint cb;
@@ -40,9 +54,25 @@ public static class Kernel32
     [DllImport("kernel32.dll")] public static extern bool CloseHandle(nint h);
     [DllImport("kernel32.dll", EntryPoint = "K32GetProcessMemoryInfo")] public static extern bool GetProcessMemoryInfo(nint h, out PROCESS_MEMORY_COUNTERS_EX pmc, int cb);
     [DllImport("kernel32.dll")] public static extern bool GetProcessTimes(nint h, out long creation, out long exit, out long kernel, out long user);
+    [DllImport("kernel32.dll")] public static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX ms);
     [DllImport("kernel32.dll")] public static extern bool GetSystemPowerStatus(ref SYSTEM_POWER_STATUS st);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern bool QueryFullProcessImageNameW(nint h, uint flags, char[] name, ref int size);
     [DllImport("advapi32.dll", SetLastError = true)] private static extern bool OpenProcessToken(nint process, uint access, out nint token);
     [DllImport("advapi32.dll", SetLastError = true)] private static extern bool GetTokenInformation(nint token, int cls, out int info, int length, out int returned);
+
+    /// <summary>Full path of the process image; null when the process cannot be opened.</summary>
+    public static string? ProcessPath(uint pid)
+    {
+        nint h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+        if (h == 0) return null;
+        try
+        {
+            var buf = new char[1024];
+            int size = buf.Length;
+            return QueryFullProcessImageNameW(h, 0, buf, ref size) ? new string(buf, 0, size) : null;
+        }
+        finally { CloseHandle(h); }
+    }
 
     /// <summary>Whether the process runs elevated; null when its token cannot be read.</summary>
     public static bool? IsElevated(uint pid)

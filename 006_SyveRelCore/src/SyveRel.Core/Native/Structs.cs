@@ -39,3 +39,14 @@ public struct MONITORINFOEX
     public uint dwFlags;
     [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string szDevice;
 }
+
+[StructLayout(LayoutKind.Sequential)]
+public struct WINDOWPLACEMENT
+{
+    public int length;
+    public int flags;
+    public int showCmd;
+    public POINT ptMinPosition;
+    public POINT ptMaxPosition;
+    public RECT rcNormalPosition;
+}

@@ -43,7 +43,7 @@ public sealed class LiveWallpaperModule : ClientModule
                 return new Compat(CompatLevel.Unsupported, "CyvenixWallpaper.exe is missing from the install folder");
             return _probe.Layout switch
             {
-                DesktopLayout.W11Surface => new Compat(CompatLevel.Supported, "Windows 11 24H2+ desktop layer detected (behind desktop icons)"),
+                DesktopLayout.Windows11Child => new Compat(CompatLevel.Supported, "Windows 11 24H2+ desktop layer detected (behind desktop icons)"),
                 DesktopLayout.Worker => new Compat(CompatLevel.Supported, "Classic WorkerW desktop layer detected (behind desktop icons)"),
                 _ => new Compat(CompatLevel.Unsupported, _probe.Detail)
             };

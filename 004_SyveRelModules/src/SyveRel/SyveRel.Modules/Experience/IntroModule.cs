@@ -1,12 +1,6 @@
 using System.Windows.Threading;
 using SyveRel.Core;
-using SyveRel.Core.Compat;
 using SyveRel.Core.Config;
-using SyveRel.Core.Perf;
-using SyveRel.Core.Registry;
-using SyveRel.Core.Security;
-using SyveRel.Core.Win;
-using SyveRel.Modules.Login;
 
 namespace SyveRel.Modules.Experience;
 
