@@ -26,6 +26,9 @@ public static class User32
     public const int SW_MINIMIZE = 6;
     public const int SW_RESTORE = 9;
 
+    public const uint MOD_ALT = 0x1, MOD_CONTROL = 0x2, MOD_SHIFT = 0x4, MOD_WIN = 0x8, MOD_NOREPEAT = 0x4000;
+    public const int WM_HOTKEY = 0x312;
+
     public const uint WM_CLOSE = 0x10;
     public const uint WM_SETTINGCHANGE = 0x1A;
     public const uint WM_DISPLAYCHANGE = 0x7E;
@@ -101,6 +104,8 @@ public static class User32
     [DllImport("user32.dll")] public static extern nint GetAncestor(nint h, uint flags);
     [DllImport("user32.dll", EntryPoint = "GetClassLongPtrW")] public static extern nint GetClassLongPtr(nint h, int index);
     [DllImport("user32.dll")] public static extern bool DestroyIcon(nint hIcon);
+    [DllImport("user32.dll", SetLastError = true)] public static extern bool RegisterHotKey(nint h, int id, uint modifiers, uint vk);
+    [DllImport("user32.dll")] public static extern bool UnregisterHotKey(nint h, int id);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextW(nint h, char[] text, int max);
     [DllImport("user32.dll")] private static extern bool AttachThreadInput(uint attach, uint attachTo, bool on);
     [DllImport("user32.dll")] private static extern void keybd_event(byte vk, byte scan, uint flags, nuint extra);
