@@ -103,7 +103,7 @@ public sealed class MainWindow : Window
     private void UpdateMode()
     {
         var m = ModuleManager.Instance;
-        _modePill.Text = $"{(m.Mode == PerfMode.Light ? "ULTRA LITE" : m.Mode.ToString().ToUpperInvariant())} MODE  ·  {m.EnabledCount} modules on";
+        _modePill.Text = $"{(m.Mode == PerfMode.UltraLite ? "ULTRA LITE" : m.Mode.ToString().ToUpperInvariant())} MODE  ·  {m.EnabledCount} modules on";
     }
 
     // ---------------------------------------------------------------- layout

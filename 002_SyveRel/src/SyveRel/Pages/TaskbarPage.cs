@@ -37,7 +37,7 @@ public sealed class TaskbarPage : PageBase
         var monitors = DockWindow.Monitors();
         List<(string Id, string Label)> monitorItems = new() { ("", "Primary monitor") };
         monitorItems.AddRange(monitors.Select((m, i) =>
-            ( m.Id, $"{m.Id.Replace(@"\\.\", "")}  {m.Area.Width}x{m.Area.Height}{(m.Primary ? " (primary)" : "")}")));
+            ( m.Device, $"{m.Device.Replace(@"\\.\", "")}  {m.Full.Width}x{m.Full.Height}{(m.Primary ? " (primary)" : "")}")));
 
         var hideCard = Ui.Section("Original Windows taskbar",
             "Hiding is optional, journaled and session-only: it comes back when you disable the dock, exit, use Emergency Stop or Recovery, when the client crashes (watchdog), or when Explorer restarts.",

@@ -266,7 +266,7 @@ public static class SelfTest
         mm.SetEnabled("hud", false);
         mm.SetEnabled("gaming", false);
 
-        var ok = g1 == PerfMode.Game && liveSuspended && hudSuspended && hostBefore >= 1 && hostDuring == 0
+        var ok = g1 == PerfMode.Gaming && liveSuspended && hudSuspended && hostBefore >= 1 && hostDuring == 0
                  && liveRunningAfter && hudRunningAfter && hostAfter >= 1;
         return Check(ok, $"game mode={g1}; live wallpaper suspended={liveSuspended} (host processes {hostBefore} -> {hostDuring}), HUD suspended={hudSuspended}; after game: live running={liveRunningAfter} (hosts {hostAfter}), HUD running={hudRunningAfter}");
     }
@@ -279,7 +279,7 @@ public static class SelfTest
         exportProfile.Taskbar.Pinned.Add(new PinnedApp { Name = "cmd", Path = @"C:\Windows\System32\cmd.exe", Args = "/c echo hi" });
         exportProfile.Keybinds.Add(new Keybind { Action = "launch", Arg = "calc.exe", Key = new HotkeySpec { Key = "F9" } });
         var path = Path.Combine(Path.GetTempPath(), "cyvenix-selftest.omerprofile");
-        ProfilePackage.Export(exportProfile, path);
+        ProfilePackage.Export(exportProfile, path, includeMedia: false);
         var preview = ProfilePackage.Preview(path);
         var imported = ProfilePackage.Apply(preview, "Imported test");
         // a tampered package must be rejected
@@ -315,12 +315,12 @@ public static class SelfTest
         await Task.Delay(1200);
         var setupOk = TaskbarChange.IsHidden() && StartupManager.IsEnabled() && DesktopWallpaper.GetWallpaper(mon.DevicePath) != wpBefore;
 
-        var report = EmergencyStop.Run("selftest");
+        var report = EmergencyStop.Run("selftest", exit: false);
         await Task.Delay(500);
         var tbOk = !TaskbarChange.IsHidden() && TaskbarChange.GetState() == tbState;
         var wpOk = string.Equals(DesktopWallpaper.GetWallpaper(mon.DevicePath), wpBefore, StringComparison.OrdinalIgnoreCase);
         var startupOk = !StartupManager.IsEnabled();
-        var activeEntries = RecoveryJournal.Counts().Active;
+        var activeEntries = RecoveryJournal.Counts().active;
         var journalZero = activeEntries == 0;
         var modsZero = !mm.Created.Any(m => m.Running);
 
@@ -345,7 +345,7 @@ public static class SelfTest
         await Task.Delay(500);
         var after = TaskbarChange.GetState();
         var journalEntry = RecoveryJournal.Snapshot().LastOrDefault(e => e.Kind == "taskbar.hidden" && e.OwnerPid == child.Id);
-        var closed = journalEntry?.State == JournalState.Closed;
+        var closed = journalEntry?.State == JournalState.Restored;
         var log = File.Exists(Path.Combine(Paths.LogsDir, "recovery.log")) ? File.ReadLines(Path.Combine(Paths.LogsDir, "recovery.log")).TakeLast(3).Select(l => l.Length > 120 ? l[..120] : l) : [];
         // the child "self-test client" session ended abnormally; clear that marker so the user's real next start isn't flagged
         SessionTracker.EndSession();

@@ -65,12 +65,19 @@ public sealed class KeybindModule(AudioControl audio) : ClientModule
         {
             var k = binds[i].Key;
             if (!k.Enabled || k.Key.Length == 0) continue;
-            if (!Enum.TryParse<Key>(k.Key, out var key)) { _errors[i] = "Unknown key " + k.Key; continue; }
-            uint mods = User32.MOD_NOREPEAT | (k.Ctrl ? User32.MOD_CONTROL : 0) | (k.Alt ? User32.MOD_ALT : 0)
-                      | (k.Shift ? User32.MOD_SHIFT : 0) | (k.Win ? User32.MOD_WIN : 0);
-            if (User32.RegisterHotKey(_src!.Handle, FirstHotkeyId + i, mods, (uint)KeyInterop.VirtualKeyFromKey(key))) _registered.Add(FirstHotkeyId + i);
+            if (!Enum.TryParse<Key>(k.Key, out _)) { _errors[i] = "Unknown key " + k.Key; continue; }
+            if (RegisterHotkey(_src!.Handle, FirstHotkeyId + i, k)) _registered.Add(FirstHotkeyId + i);
             else _errors[i] = k.Display() + " is already used by another application";
         }
+    }
+
+    /// <summary>Registers a key combination as a system-wide hotkey of <paramref name="hwnd"/>; false when the key is unknown or taken.</summary>
+    public static bool RegisterHotkey(nint hwnd, int id, HotkeySpec k)
+    {
+        if (!Enum.TryParse<Key>(k.Key, out var key)) return false;
+        uint mods = User32.MOD_NOREPEAT | (k.Ctrl ? User32.MOD_CONTROL : 0) | (k.Alt ? User32.MOD_ALT : 0)
+                  | (k.Shift ? User32.MOD_SHIFT : 0) | (k.Win ? User32.MOD_WIN : 0);
+        return User32.RegisterHotKey(hwnd, id, mods, (uint)KeyInterop.VirtualKeyFromKey(key));
     }
 
     private void Unregister()

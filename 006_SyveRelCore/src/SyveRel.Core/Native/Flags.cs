@@ -27,3 +27,10 @@ public static class WTS
     public const int SESSION_LOCK = 7;
     public const int SESSION_UNLOCK = 8;
 }
+
+/// <summary>Window messages, short names.</summary>
+public static class WM
+{
+    public const int WM_LBUTTONUP = 0x202;
+    public const int WM_RBUTTONUP = 0x205;
+}

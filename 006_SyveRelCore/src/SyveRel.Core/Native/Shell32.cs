@@ -20,6 +20,7 @@ public static class Shell32
 
     [DllImport("shell32.dll")] public static extern nint SHAppBarMessage(uint msg, ref APPBARDATA data);
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)] public static extern nint SHGetFileInfoW(string path, uint attributes, ref SHFILEINFO info, uint cbInfo, uint flags);
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)] public static extern nint ExtractIconW(nint hInst, string exe, uint index);
     [DllImport("shell32.dll")] private static extern int SHQueryUserNotificationState(out int state);
 
     /// <summary>QUERY_USER_NOTIFICATION_STATE (3 = a Direct3D full-screen app); 0 when it cannot be read.</summary>

@@ -99,6 +99,7 @@ public static class User32
     [DllImport("user32.dll")] public static extern bool GetWindowPlacement(nint h, ref WINDOWPLACEMENT wp);
     [DllImport("user32.dll")] public static extern bool SetWindowPlacement(nint h, ref WINDOWPLACEMENT wp);
     [DllImport("user32.dll")] public static extern bool SetForegroundWindow(nint h);
+    [DllImport("user32.dll")] public static extern bool GetCursorPos(ref POINT pt);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] public static extern int GetWindowTextLengthW(nint h);
     [DllImport("user32.dll")] public static extern nint GetWindow(nint h, uint cmd);
     [DllImport("user32.dll")] public static extern nint GetAncestor(nint h, uint flags);
