@@ -62,7 +62,9 @@ public static class WindowStyleChange
                                     User32.SWP_NOMOVE | User32.SWP_NOSIZE | User32.SWP_NOACTIVATE)
                 ? "OK" : "Error " + Marshal.GetLastWin32Error();
 
-        var applied = result.Where(kv => kv.Value == "OK").ToDictionary(kv => kv.Key, kv => kv.Value);
+        // A re-apply adds to what the active entry already applied, so Restore still undoes all of it.
+        var applied = new Dictionary<string, string>(entry.Applied);
+        foreach (var (name, outcome) in result) if (outcome == "OK") applied[name] = outcome;
         if (applied.Count > 0) RecoveryJournal.MarkApplied(entry.Id, applied);
         else RecoveryJournal.MarkFailed(entry.Id, string.Join(", ", result.Select(kv => kv.Key + "=" + kv.Value)));
         return result;
