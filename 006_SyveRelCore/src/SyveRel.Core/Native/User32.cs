@@ -6,7 +6,6 @@ namespace SyveRel.Core.Native;
 public static class User32
 {
     private const int GWL_EXSTYLE = -20;
-
     private const int GWL_STYLE = -16;
 
     public delegate void WinEventProc(nint hook, uint evt, nint hwnd, int idObject, int idChild, uint thread, uint time);
@@ -14,9 +13,11 @@ public static class User32
     public delegate bool MonitorEnumProc(nint hMonitor, nint hdc, ref RECT rect, nint data);
 
     public const long WS_CAPTION = 0xC00000;
+    public const long WS_EX_TOPMOST = 0x8;
     public const long WS_EX_TRANSPARENT = 0x20;
     public const long WS_EX_TOOLWINDOW = 0x80;
     public const long WS_EX_APPWINDOW = 0x40000;
+    public const long WS_EX_LAYERED = 0x80000;
     public const long WS_EX_NOACTIVATE = 0x8000000;
 
     public const int SW_HIDE = 0;
@@ -59,9 +60,6 @@ public static class User32
     public const uint ABM_SETPOS = 3;
     public const uint ABE_BOTTOM = 3;
     public const int ABN_POSCHANGED = 1;
-
-    public const long WS_EX_TOPMOST = 0x8;
-    public const long WS_EX_LAYERED = 0x80000;
 
     public static readonly nint HWND_TOPMOST = -1;
     public static readonly nint HWND_NOTOPMOST = -2;
