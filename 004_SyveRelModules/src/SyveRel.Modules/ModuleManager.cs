@@ -100,6 +100,9 @@ public sealed class ModuleManager
         if (mode == Mode)
         {
             ModeReason = reason;
+            // Same mode: run the suspend/resume pass again (a keep-active box changed), with no mode change.
+            foreach (var m in _instances.Values.ToList())
+                if (IsEnabled(m.Id)) { if (ShouldRun(m)) m.Resume(); else m.Suspend(); }
             StateChanged?.Invoke();
             return;
         }

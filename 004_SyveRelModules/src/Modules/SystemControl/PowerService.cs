@@ -14,7 +14,7 @@ public static class PowerService
     [DllImport("powrprof.dll")] private static extern uint PowerGetActiveScheme(nint root, out nint scheme);
     [DllImport("powrprof.dll")] private static extern uint PowerSetActiveScheme(nint root, ref Guid scheme);
     [DllImport("powrprof.dll")] private static extern uint PowerGetEffectiveOverlayScheme(out Guid overlay);
-    [DllImport("powrprof.dll")] private static extern uint PowerSetActiveOverlayScheme(ref Guid overlay);
+    [DllImport("powrprof.dll")] private static extern uint PowerSetActiveOverlayScheme(Guid overlay);
     [DllImport("kernel32.dll")] private static extern nint LocalFree(nint mem);
 
     /// <summary>The power modes of Windows 11 Settings, by their overlay scheme.</summary>
@@ -67,7 +67,7 @@ public static class PowerService
     {
         try
         {
-            uint err = PowerSetActiveOverlayScheme(ref id);
+            uint err = PowerSetActiveOverlayScheme(id);
             return err == 0 ? Overlays.FirstOrDefault(o => o.Id == id).Name ?? id.ToString() : $"failed (error {err})";
         }
         catch (EntryPointNotFoundException) { return "unsupported on this version of Windows"; }

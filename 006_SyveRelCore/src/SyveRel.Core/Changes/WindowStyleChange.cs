@@ -45,7 +45,7 @@ public static class WindowStyleChange
             int hr = Dwm.SetInt(hwnd, attribute, v);
             result[name] = hr == 0 ? "OK" : $"Error 0x{hr:X8}";
         }
-        SetDwm("border", Dwm.DWMWA_BORDER_COLOR, ColorRef(spec.BorderColor));
+        SetDwm("border", Dwm.DWMWA_BORDER_COLOR, string.Equals(spec.BorderColor?.Trim(), "none", StringComparison.OrdinalIgnoreCase) ? Dwm.DWMWA_COLOR_NONE : ColorRef(spec.BorderColor));
         SetDwm("caption", Dwm.DWMWA_CAPTION_COLOR, ColorRef(spec.CaptionColor));
         SetDwm("text", Dwm.DWMWA_TEXT_COLOR, ColorRef(spec.TextColor));
         SetDwm("dark", Dwm.DWMWA_USE_IMMERSIVE_DARK_MODE, spec.DarkMode is bool d ? (d ? 1 : 0) : null);

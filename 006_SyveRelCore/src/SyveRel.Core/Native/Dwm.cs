@@ -15,6 +15,8 @@ public static class Dwm
     public const int DWMWA_SYSTEMBACKDROP_TYPE = 38;
     /// <summary>Colour value that puts a border/caption/text colour back to the system default.</summary>
     public const int DWMWA_COLOR_DEFAULT = unchecked((int)0xFFFFFFFF);
+    /// <summary>Border colour value that draws no border.</summary>
+    public const int DWMWA_COLOR_NONE = unchecked((int)0xFFFFFFFE);
 
     [StructLayout(LayoutKind.Sequential)]
     public struct MARGINS { public int L, R, T, B; }
