@@ -93,11 +93,19 @@ public sealed class App : Application
         if (File.Exists(Paths.RecoveryExe))
             Process.Start(new ProcessStartInfo(Paths.RecoveryExe, $"--watch {Environment.ProcessId}") { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
 
+        ModuleManager.Instance.SetMode(GameDetector.Parse(store.Profile.Gaming.NormalMode), "Saved mode");
         ModuleManager.Instance.StartEnabled();
         Tray = new Tray();
         RegisterGlobalHotkeys();
         if (!_args.Contains(StartupManager.AutostartArg)) ShowMain();
-        else if (ModuleManager.Instance.IsEnabled(ModuleIds.Intro)) IntroModule.Show(false);
+        else if (ModuleManager.Instance.IsEnabled(ModuleIds.Intro) && !ModuleManager.Instance.SafeMode) IntroModule.Show(false);
+    }
+
+    /// <summary>Signing out or shutting Windows down ends the client as a clean exit, not a crash.</summary>
+    protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
+    {
+        base.OnSessionEnding(e);
+        ExitClient();
     }
 
     private void RegisterModules()
@@ -132,10 +140,12 @@ public sealed class App : Application
         Main.Activate();
     }
 
-    /// <summary>Stops the modules, restores the session's changes, saves and ends the session cleanly.</summary>
+    /// <summary>Stops the modules, restores the session's changes, saves and ends the session cleanly.
+    /// The static wallpaper and the Windows colour mode stay as they are: they last until disabled or a full restore.</summary>
     public void ExitClient()
     {
-        ModuleManager.Instance.StopAll();
+        foreach (var m in ModuleManager.Instance.Created.ToList())
+            if (m.Id is not (ModuleIds.StaticWallpaper or ModuleIds.SystemAppearance)) m.Stop();
         RecoveryEngine.Restore(RestoreScope.SessionOnly);
         ConfigStore.Instance.SaveNow();
         SessionTracker.EndSession();

@@ -15,12 +15,12 @@ public static class Ui
 {
     public enum Pill { Info, Warn, Bad, Accent }
 
-    /// <summary>Saves the section, tells the running modules, and re-applies the theme for "theme".</summary>
+    /// <summary>Saves the section, re-applies the theme for "theme" and "branding", then tells the running modules.</summary>
     public static void Changed(string section)
     {
         ConfigStore.Instance.Touch(section);
+        if (section is "theme" or "branding") ThemeEngine.Apply();
         ModuleManager.Instance.NotifyConfig(section);
-        if (section == "theme") ThemeEngine.Apply();
     }
 
     private static void Report(string? section)

@@ -105,6 +105,7 @@ public static class ThemeEngine
         t.Text = p.Text;
         ConfigStore.Instance.Touch("theme");
         Apply();
+        ModuleManager.Instance.NotifyConfig("theme");
     }
 
     /// <summary>Write the current theme into application resources.</summary>

@@ -25,7 +25,7 @@ public static class ThemeModeChange
             ["EnableTransparency"] = c.Transparency.ToString()
         };
         var before = Read();
-        var entry = RecoveryJournal.Begin("theme.mode", "personalize", JournalScope.Session, before);
+        var entry = RecoveryJournal.Begin("theme.mode", "personalize", JournalScope.Persistent, before);
         try
         {
             Write(wanted);

@@ -129,7 +129,7 @@ public sealed class TaskbarModule : ClientModule
 
     public override void OnConfigChanged(string section)
     {
-        if (section != "taskbar" || Dock == null) return;
+        if (section is not ("taskbar" or "theme") || Dock == null) return;
         if ((P.Taskbar.Blur && GlassHelper.Supported) != !Dock.AllowsTransparency)
             CreateDock(); // Blur toggled live: recreate (layered vs opaque window characteristics).
         else
