@@ -1,12 +1,14 @@
-// Stand-in for Vortice.MediaFoundation (the Media Foundation bindings of Vortice.Windows), which the
-// NuGet copy here does not serve. It holds only the types and members that the wallpaper host's Gpu
-// and VideoSource call. Media Foundation is a Windows host component and is not rebuilt here: the
-// attribute store and the DXGI device manager only hold what they are given, and creating a media
-// engine throws NotSupportedException, which the host reports for that screen (the video is not
-// played). IMFMediaEngine is abstract and never instantiated.
-using SharpGen.Runtime;
+// Adapter for Vortice.MediaFoundation (the Media Foundation bindings of Vortice.Windows), which the
+// NuGet copy here does not serve. It gives the Vortice shape that the wallpaper host's Gpu and
+// VideoSource call, and only those members, onto the Media Foundation interop of DirectNAot: each
+// member calls the real Media Foundation function or interface method.
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.Marshalling;
+using DirectN;
 using Vortice.DXGI;
 using Vortice.Mathematics;
+using Result = SharpGen.Runtime.Result;
+using VorticeObject = SharpGen.Runtime.ComObject;
 
 namespace Vortice.MediaFoundation;
 
@@ -41,58 +43,141 @@ public struct VideoNormalizedRect
     public float Left, Top, Right, Bottom;
 }
 
-public sealed class IMFDXGIDeviceManager : IDisposable
+public sealed class IMFDXGIDeviceManager(DirectN.IMFDXGIDeviceManager native, uint resetToken) : IDisposable
 {
-    /// <summary>The device the manager hands out.</summary>
-    public ComObject? Device { get; private set; }
+    internal DirectN.IMFDXGIDeviceManager Native => native;
 
-    public Result ResetDevice(ComObject device)
+    public Result ResetDevice(VorticeObject device) => new(native.ResetDevice(device.NativePointer, resetToken));
+
+    public void Dispose() => ((ComObject)(object)native).FinalRelease();
+}
+
+public sealed class IMFAttributes(DirectN.IMFAttributes native) : IDisposable
+{
+    internal DirectN.IMFAttributes Native => native;
+
+    public IMFDXGIDeviceManager? DxgiManager
     {
-        Device = device;
-        return Result.Ok;
+        set => SetUnknown(Constants.MF_MEDIA_ENGINE_DXGI_MANAGER, value!.Native);
     }
 
-    public void Dispose() => Device = null;
+    public Format VideoOutputFormat
+    {
+        set => native.SetUINT32(Constants.MF_MEDIA_ENGINE_VIDEO_OUTPUT_FORMAT, (uint)value).ThrowOnError();
+    }
+
+    /// <summary>Stores a COM interface under the key; the attribute store keeps its own reference.</summary>
+    internal unsafe void SetUnknown<T>(in Guid key, T value)
+    {
+        void* unknown = ComInterfaceMarshaller<T>.ConvertToUnmanaged(value);
+        try { native.SetUnknown(key, (nint)unknown).ThrowOnError(); }
+        finally { ComInterfaceMarshaller<T>.Free(unknown); }
+    }
+
+    public void Dispose() => ((ComObject)(object)native).FinalRelease();
 }
 
-public sealed class IMFAttributes : IDisposable
+/// <summary>The media engine's event sink: hands each event to the host's delegate.</summary>
+[GeneratedComClass]
+internal sealed partial class MediaEngineNotify(MediaEngineNotifyDelegate callback) : IMFMediaEngineNotify
 {
-    public IMFDXGIDeviceManager? DxgiManager { get; set; }
-    public Format VideoOutputFormat { get; set; }
-    public void Dispose() { }
+    public HRESULT EventNotify(uint mediaEvent, nuint param1, uint param2)
+    {
+        callback((MediaEngineEvent)mediaEvent, param1, (int)param2);
+        return 0;
+    }
 }
 
-public abstract class IMFMediaEngine : IDisposable
+public sealed class IMFMediaEngine : IDisposable
 {
-    public abstract bool AutoPlay { get; set; }
-    public abstract bool Loop { get; set; }
-    public abstract bool Muted { get; set; }
-    public abstract double Volume { get; set; }
-    public abstract double PlaybackRate { get; set; }
-    public abstract double DefaultPlaybackRate { get; set; }
-    public abstract Result SetSource(string url);
-    public abstract void GetNativeVideoSize(out int cx, out int cy);
-    public abstract bool OnVideoStreamTick(out long presentationTime);
-    public abstract void TransferVideoFrame(ComObject dstSurface, VideoNormalizedRect? src, RawRect dst, Color4? border);
-    public abstract void Play();
-    public abstract void Pause();
-    public abstract void Shutdown();
-    public abstract void Dispose();
+    private readonly DirectN.IMFMediaEngine native;
+    /// <summary>Held for the engine's lifetime, beside the engine's own reference to it.</summary>
+    private readonly MediaEngineNotify _notify;
+
+    internal IMFMediaEngine(DirectN.IMFMediaEngine engine, MediaEngineNotify notify) => (native, _notify) = (engine, notify);
+
+    public bool AutoPlay { set => native.SetAutoPlay(value).ThrowOnError(); }
+    public bool Loop { set => native.SetLoop(value).ThrowOnError(); }
+    public bool Muted { set => native.SetMuted(value).ThrowOnError(); }
+    public double Volume { set => native.SetVolume(value).ThrowOnError(); }
+    public double PlaybackRate { set => native.SetPlaybackRate(value).ThrowOnError(); }
+    public double DefaultPlaybackRate { set => native.SetDefaultPlaybackRate(value).ThrowOnError(); }
+
+    public Result SetSource(string url)
+    {
+        var bstr = new BSTR(Marshal.StringToBSTR(url));
+        try { return new(native.SetSource(bstr)); }
+        finally { Marshal.FreeBSTR(bstr.Value); }
+    }
+
+    public unsafe void GetNativeVideoSize(out int cx, out int cy)
+    {
+        uint width = 0, height = 0;
+        native.GetNativeVideoSize((nint)(&width), (nint)(&height)).ThrowOnError();
+        cx = (int)width;
+        cy = (int)height;
+    }
+
+    /// <summary>True when a new frame is ready (S_OK); S_FALSE means no new frame.</summary>
+    public bool OnVideoStreamTick(out long presentationTime) => native.OnVideoStreamTick(out presentationTime) == 0;
+
+    public unsafe void TransferVideoFrame(VorticeObject dstSurface, VideoNormalizedRect? src, RawRect dst, Color4? border)
+    {
+        var source = src is { } s ? new MFVideoNormalizedRect { left = s.Left, top = s.Top, right = s.Right, bottom = s.Bottom } : default;
+        var color = border is { } c
+            ? new MFARGB { rgbRed = (byte)(c.R * 255), rgbGreen = (byte)(c.G * 255), rgbBlue = (byte)(c.B * 255), rgbAlpha = (byte)(c.A * 255) }
+            : default;
+        var target = new RECT(dst.Left, dst.Top, dst.Right, dst.Bottom);
+        native.TransferVideoFrame(dstSurface.NativePointer, src.HasValue ? (nint)(&source) : 0, target,
+                                  border.HasValue ? (nint)(&color) : 0).ThrowOnError();
+    }
+
+    public void Play() => native.Play().ThrowOnError();
+    public void Pause() => native.Pause().ThrowOnError();
+    public void Shutdown() => native.Shutdown().ThrowOnError();
+
+    public void Dispose() => ((ComObject)(object)native).FinalRelease();
 }
 
 public sealed class IMFMediaEngineClassFactory : IDisposable
 {
+    private readonly DirectN.IMFMediaEngineClassFactory _native;
+
+    public unsafe IMFMediaEngineClassFactory()
+    {
+        Functions.CoCreateInstance(Constants.CLSID_MFMediaEngineClassFactory, 0, CLSCTX.CLSCTX_INPROC_SERVER,
+            typeof(DirectN.IMFMediaEngineClassFactory).GUID, out nint unknown).ThrowOnError();
+        _native = UniqueComInterfaceMarshaller<DirectN.IMFMediaEngineClassFactory>.ConvertToManaged((void*)unknown)!;
+        Marshal.Release(unknown);
+    }
+
+    /// <summary>The engine requires the callback attribute: it is set to a sink that calls <paramref name="playbackCallback"/>.</summary>
     public IMFMediaEngine CreateInstance(MediaEngineCreateFlags createFlags = MediaEngineCreateFlags.None,
         IMFAttributes? attributes = null, MediaEngineNotifyDelegate? playbackCallback = null)
-        => throw new NotSupportedException("Media Foundation is not available in this build (Vortice.MediaFoundation stand-in)");
+    {
+        var notify = new MediaEngineNotify(playbackCallback!);
+        attributes!.SetUnknown<IMFMediaEngineNotify>(Constants.MF_MEDIA_ENGINE_CALLBACK, notify);
+        _native.CreateInstance((uint)createFlags, attributes.Native, out var engine).ThrowOnError();
+        return new IMFMediaEngine(engine, notify);
+    }
 
-    public void Dispose() { }
+    public void Dispose() => ((ComObject)(object)_native).FinalRelease();
 }
 
 public static class MediaFactory
 {
-    public static Result MFStartup() => Result.Ok;
-    public static Result MFShutdown() => Result.Ok;
-    public static IMFAttributes MFCreateAttributes(int initialSize) => new();
-    public static IMFDXGIDeviceManager MFCreateDXGIDeviceManager() => new();
+    public static Result MFStartup() => new(Functions.MFStartup(Constants.MF_VERSION, Constants.MFSTARTUP_FULL));
+    public static Result MFShutdown() => new(Functions.MFShutdown());
+
+    public static IMFAttributes MFCreateAttributes(int initialSize)
+    {
+        Functions.MFCreateAttributes(out var attributes, (uint)initialSize).ThrowOnError();
+        return new IMFAttributes(attributes);
+    }
+
+    public static IMFDXGIDeviceManager MFCreateDXGIDeviceManager()
+    {
+        Functions.MFCreateDXGIDeviceManager(out uint resetToken, out var manager).ThrowOnError();
+        return new IMFDXGIDeviceManager(manager, resetToken);
+    }
 }
