@@ -90,36 +90,36 @@ internal sealed partial class MediaEngineNotify(MediaEngineNotifyDelegate callba
 
 public sealed class IMFMediaEngine : IDisposable
 {
-    private readonly DirectN.IMFMediaEngine native;
+    private readonly DirectN.IMFMediaEngine _native;
     /// <summary>Held for the engine's lifetime, beside the engine's own reference to it.</summary>
     private readonly MediaEngineNotify _notify;
 
-    internal IMFMediaEngine(DirectN.IMFMediaEngine engine, MediaEngineNotify notify) => (native, _notify) = (engine, notify);
+    internal IMFMediaEngine(DirectN.IMFMediaEngine engine, MediaEngineNotify notify) => (_native, _notify) = (engine, notify);
 
-    public bool AutoPlay { set => native.SetAutoPlay(value).ThrowOnError(); }
-    public bool Loop { set => native.SetLoop(value).ThrowOnError(); }
-    public bool Muted { set => native.SetMuted(value).ThrowOnError(); }
-    public double Volume { set => native.SetVolume(value).ThrowOnError(); }
-    public double PlaybackRate { set => native.SetPlaybackRate(value).ThrowOnError(); }
-    public double DefaultPlaybackRate { set => native.SetDefaultPlaybackRate(value).ThrowOnError(); }
+    public bool AutoPlay { set => _native.SetAutoPlay(value).ThrowOnError(); }
+    public bool Loop { set => _native.SetLoop(value).ThrowOnError(); }
+    public bool Muted { set => _native.SetMuted(value).ThrowOnError(); }
+    public double Volume { set => _native.SetVolume(value).ThrowOnError(); }
+    public double PlaybackRate { set => _native.SetPlaybackRate(value).ThrowOnError(); }
+    public double DefaultPlaybackRate { set => _native.SetDefaultPlaybackRate(value).ThrowOnError(); }
 
     public Result SetSource(string url)
     {
         var bstr = new BSTR(Marshal.StringToBSTR(url));
-        try { return new(native.SetSource(bstr)); }
+        try { return new(_native.SetSource(bstr)); }
         finally { Marshal.FreeBSTR(bstr.Value); }
     }
 
     public unsafe void GetNativeVideoSize(out int cx, out int cy)
     {
         uint width = 0, height = 0;
-        native.GetNativeVideoSize((nint)(&width), (nint)(&height)).ThrowOnError();
+        _native.GetNativeVideoSize((nint)(&width), (nint)(&height)).ThrowOnError();
         cx = (int)width;
         cy = (int)height;
     }
 
     /// <summary>True when a new frame is ready (S_OK); S_FALSE means no new frame.</summary>
-    public bool OnVideoStreamTick(out long presentationTime) => native.OnVideoStreamTick(out presentationTime) == 0;
+    public bool OnVideoStreamTick(out long presentationTime) => _native.OnVideoStreamTick(out presentationTime) == 0;
 
     public unsafe void TransferVideoFrame(VorticeObject dstSurface, VideoNormalizedRect? src, RawRect dst, Color4? border)
     {
@@ -128,15 +128,15 @@ public sealed class IMFMediaEngine : IDisposable
             ? new MFARGB { rgbRed = (byte)(c.R * 255), rgbGreen = (byte)(c.G * 255), rgbBlue = (byte)(c.B * 255), rgbAlpha = (byte)(c.A * 255) }
             : default;
         var target = new RECT(dst.Left, dst.Top, dst.Right, dst.Bottom);
-        native.TransferVideoFrame(dstSurface.NativePointer, src.HasValue ? (nint)(&source) : 0, target,
+        _native.TransferVideoFrame(dstSurface.NativePointer, src.HasValue ? (nint)(&source) : 0, target,
                                   border.HasValue ? (nint)(&color) : 0).ThrowOnError();
     }
 
-    public void Play() => native.Play().ThrowOnError();
-    public void Pause() => native.Pause().ThrowOnError();
-    public void Shutdown() => native.Shutdown().ThrowOnError();
+    public void Play() => _native.Play().ThrowOnError();
+    public void Pause() => _native.Pause().ThrowOnError();
+    public void Shutdown() => _native.Shutdown().ThrowOnError();
 
-    public void Dispose() => ((ComObject)(object)native).FinalRelease();
+    public void Dispose() => ((ComObject)(object)_native).FinalRelease();
 }
 
 public sealed class IMFMediaEngineClassFactory : IDisposable
