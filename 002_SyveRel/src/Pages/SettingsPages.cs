@@ -76,6 +76,7 @@ public sealed class ProfilesPage : PageBase
             {
                 var name = Interaction("New profile", "Profile " + (ConfigStore.ListProfiles().Count + 1));
                 if (name.Length == 0) return;
+                if (ConfigStore.ListProfiles().Contains(name, StringComparer.OrdinalIgnoreCase)) { Toast("A profile with that name exists", true); return; }
                 store.CreateProfile(Defaults.CreateProfile(name));
                 App.I.Main?.Rebuild();
             }, "BtnAccent", "\uE710"),
@@ -124,12 +125,14 @@ public sealed class ProfilesPage : PageBase
                     previewHost.Children.Add(Ui.Wrap(
                         Ui.Btn("Import and activate", () =>
                         {
+                            if (ConfigStore.ListProfiles().Contains(nameBox.Text.Trim(), StringComparer.OrdinalIgnoreCase)) { Toast("A profile with that name exists", true); return; }
                             var profile = ProfilePackage.Apply(pv, nameBox.Text.Trim());
                             store.CreateProfile(profile);
                             SwitchTo(profile.Name);
                         }, "BtnAccent"),
                         Ui.Btn("Import only", () =>
                         {
+                            if (ConfigStore.ListProfiles().Contains(nameBox.Text.Trim(), StringComparer.OrdinalIgnoreCase)) { Toast("A profile with that name exists", true); return; }
                             var profile = ProfilePackage.Apply(pv, nameBox.Text.Trim());
                             store.CreateProfile(profile);
                             App.I.Main?.Rebuild();
