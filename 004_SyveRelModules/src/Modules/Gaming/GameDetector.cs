@@ -118,8 +118,8 @@ public sealed class GameDetector : ClientModule
         else
         {
             LastDecision = why;
-            // foreground isn't a game anymore and none is tracked -> normal
-            if (ModuleManager.Instance.ModeReason.StartsWith("Game")) ApplyNormal("No game running");
+            // foreground isn't a game anymore and none is tracked (or the game-mode override was lifted) -> normal
+            if (ModuleManager.Instance.ModeReason.StartsWith("Game") || ModuleManager.Instance.ModeReason == "Manual override: game mode") ApplyNormal("No game running");
         }
     }
 
