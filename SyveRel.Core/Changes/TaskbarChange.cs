@@ -53,12 +53,12 @@ public static class TaskbarChange
             if ((before & 1) == 0)               //ABS_AUTOHIDE off - switch it on and ping the tray windows
             {
                 SetState(before | 1);
-                for (int i = 0; i < 4; i++) { foreach (var t in trays) User32.SendMessageTimeoutW(t, 0, 0, 0, 0x0002 /*SMTO_ABORTIFHUNG*/, 500, out _); Thread.Sleep(120); }
+                for (int i = 0; i < 4; i++) { foreach (var t in trays) User32.SendMessageTimeoutW(t, 0, 0, 0, User32.SMTO_ABORTIFHUNG, 500, out _); Thread.Sleep(120); }
             }
             // SW_HIDE, repeated until the tray windows stay hidden
             for (int i = 0; i < 8; i++)
             {
-                foreach (var t in trays) User32.ShowWindow(t, 0);   //SW_HIDE
+                foreach (var t in trays) User32.ShowWindow(t, User32.SW_HIDE);
                 Thread.Sleep(150);
                 if (trays.All(t => !User32.IsWindowVisible(t)))
                 {

@@ -186,7 +186,7 @@ public sealed class HudConfig
     public string Background { get; set; } = "#0C0E18";
     public double Opacity { get; set; } = 0.72;
     public int IntervalMs { get; set; } = 1000;
-    public string Visibility { get; set; } = "Always";    // Always | Game
+    public string Visibility { get; set; } = "Always";    // Always | GamesOnly | DesktopOnly
     public bool Horizontal { get; set; }
 }
 
@@ -210,15 +210,15 @@ public sealed class GamingConfig
     public bool DetectFullscreen { get; set; } = true;
     public bool DetectLibraryFolders { get; set; } = true;
     public List<string> Games { get; set; } = [];
-    public List<string> Exclusions { get; set; } = [..new[]
-    {
+    public List<string> Exclusions { get; set; } =
+    [
         "chrome","msedge","firefox","brave","opera","vlc","mpc-hc64","mpv","explorer",
         "POWERPNT","Teams","ms-teams","Zoom","obs64","Photos","Video.UI","ApplicationFrameHost",
         "SearchHost","StartMenuExperienceHost","LockApp","ShellExperienceHost"
-    }];
+    ];
     public string GameMode { get; set; } = "Gaming";     // action preset names
     public string NormalMode { get; set; } = "Full";
-    public string Override { get; set; } = "Auto";       // Auto | Gaming | Normal
+    public string Override { get; set; } = "Auto";       // Auto | ForceGame | ForceNormal
     public List<string> KeepActive { get; set; } = ["fps"];
 }
 

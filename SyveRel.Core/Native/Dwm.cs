@@ -13,6 +13,8 @@ public static class Dwm
     public const int DWMWA_CAPTION_COLOR = 35;
     public const int DWMWA_TEXT_COLOR = 36;
     public const int DWMWA_SYSTEMBACKDROP_TYPE = 38;
+    /// <summary>DWMWA_SYSTEMBACKDROP_TYPE values: no system backdrop, and the acrylic backdrop of transient windows.</summary>
+    public const int DWMSBT_NONE = 1, DWMSBT_TRANSIENTWINDOW = 3;
     /// <summary>Colour value that puts a border/caption/text colour back to the system default.</summary>
     public const int DWMWA_COLOR_DEFAULT = unchecked((int)0xFFFFFFFF);
     /// <summary>Border colour value that draws no border.</summary>

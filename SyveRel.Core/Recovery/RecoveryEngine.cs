@@ -20,8 +20,6 @@ public sealed class RestoreReport
 /// </summary>
 public static class RecoveryEngine
 {
-    private const uint AbmRemove = 1;
-
     public static RestoreReport Restore(RestoreScope scope, Action<string>? progress = null)
     {
         var report = new RestoreReport();
@@ -85,7 +83,7 @@ public static class RecoveryEngine
     private static string RemoveAppBar(JournalEntry e)
     {
         var abd = new APPBARDATA { cbSize = Marshal.SizeOf<APPBARDATA>(), hWnd = new nint(long.Parse(e.Target)) };
-        Shell32.SHAppBarMessage(AbmRemove, ref abd);
+        Shell32.SHAppBarMessage(User32.ABM_REMOVE, ref abd);
         RecoveryJournal.MarkRestored(e.Id, "dock appbar space released");
         return "Custom taskbar screen space released";
     }
