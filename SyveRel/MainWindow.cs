@@ -7,6 +7,7 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 using SyveRel.Core;
 using SyveRel.Core.Config;
+using SyveRel.Core.Native;
 using SyveRel.Modules;
 using SyveRel.Modules.Shell;
 using SyveRel.Pages;
@@ -40,8 +41,7 @@ public sealed class MainWindow : Window
     private PageBase? _current;
 
     /// <summary>When true, the window is rendered for a capture (no acrylic, Escape does not close it).</summary>
-    public bool CaptureMode { get => _captureMode; set => _captureMode = value; }
-    private bool _captureMode;
+    public bool CaptureMode { get; set; }
 
     public MainWindow()
     {
@@ -87,7 +87,7 @@ public sealed class MainWindow : Window
     private void ApplyGlass()
     {
         var t = ConfigStore.Instance.Profile.Theme;
-        var mode = t.Acrylic && !CaptureMode ? GlassHelper.AccentMode.AcrylicBlur : GlassHelper.AccentMode.Off;
+        var mode = t.Acrylic && !CaptureMode ? Dwm.DWMSBT_TRANSIENTWINDOW : Dwm.DWMSBT_NONE;
         GlassHelper.Enable(this, mode, ThemeEngine.IsDark);
     }
 

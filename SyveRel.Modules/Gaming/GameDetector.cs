@@ -107,7 +107,7 @@ public sealed class GameDetector : ClientModule
 
         nint fg = User32.GetForegroundWindow();
         if (fg == nint.Zero) return;
-        uint pid = (uint)User32.GetPid(fg);
+        uint pid = User32.GetPid(fg);
         if (pid == (uint)Environment.ProcessId) return; // our own windows never count
 
         string? path = Kernel32.ProcessPath(pid);

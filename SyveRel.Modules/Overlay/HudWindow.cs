@@ -21,7 +21,7 @@ public sealed class HudWindow : OverlayWindow
     {
         var th = ThemeEngine.ForModule("hud");
         var bg = ThemeEngine.WithAlpha(ThemeEngine.C(c.Background), c.Opacity);
-        var accent = th.Item2;
+        var accent = th.accent;
         var text = ThemeEngine.C(c.TextColor);
 
         _root.Background = new SolidColorBrush(bg);
@@ -31,7 +31,7 @@ public sealed class HudWindow : OverlayWindow
         _panel.Orientation = c.Horizontal ? Orientation.Horizontal : Orientation.Vertical;
         _panel.Children.Clear();
 
-        var installed = ThemeEngine.Fonts_Installed.Value;
+        var installed = ThemeEngine.InstalledFonts.Value;
         var font = new FontFamily(installed.Contains(c.Font) ? c.Font : "Consolas");
 
         void Row(string label, string value)

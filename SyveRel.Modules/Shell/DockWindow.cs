@@ -65,7 +65,7 @@ public sealed class DockWindow : Window
             HwndSource.FromHwnd(_hwnd)?.AddHook(WndProc);
             if (_glass)
             {
-                GlassHelper.Enable(this, GlassHelper.DwmblurbehindEffect.HostedBackdrop, ThemeEngine.IsDark);
+                GlassHelper.Enable(this, Dwm.DWMSBT_TRANSIENTWINDOW, ThemeEngine.IsDark);
             }
         };
         _root.MouseEnter += (_, _) => { _hideTimer?.Stop(); if (_hidden) { SlideIn(); } };
@@ -77,11 +77,11 @@ public sealed class DockWindow : Window
     public void Build()
     {
         TaskbarConfig c = C;
-        (Color BG, Color ICON, Color TEXT, _) = ThemeEngine.ForModule("taskbar");
+        (Color moduleBg, Color accent, Color text, _) = ThemeEngine.ForModule("taskbar");
         Color bg = ThemeEngine.C(c.Background);
         if (ConfigStore.Instance.Profile.Theme.Overrides.TryGetValue("taskbar", out ModuleThemeOverride? o) && o.Enabled && o.Background != null)
         {
-            bg = BG;
+            bg = moduleBg;
         }
         _root.Background = new SolidColorBrush(ThemeEngine.WithAlpha(bg, _glass ? Math.Min(c.Opacity, 0.65) : c.Opacity));
         _root.BorderBrush = new SolidColorBrush(ThemeEngine.WithAlpha(ThemeEngine.C(c.BorderColor), c.BorderOpacity));
@@ -101,7 +101,7 @@ public sealed class DockWindow : Window
             Text = "\uE8FC",
             FontFamily = new FontFamily(ThemeEngine.IconFont),
             FontSize = c.IconSize * 0.55,
-            Foreground = new SolidColorBrush(ICON),
+            Foreground = new SolidColorBrush(accent),
         };
         _start.ToolTip = "Start (opens the Windows Start menu)";
         _start.Style = (Style)Application.Current.FindResource("DockButton");
@@ -116,7 +116,7 @@ public sealed class DockWindow : Window
 
         // right side: system info + clock
         _right.Children.Clear();
-        _sys.Foreground = new SolidColorBrush(ThemeEngine.WithAlpha(TEXT, 0.7));
+        _sys.Foreground = new SolidColorBrush(ThemeEngine.WithAlpha(text, 0.7));
         _sys.FontSize = c.ClockSize - 2;
         _sys.Margin = new Thickness(14, 0, 10, 0);
         _sys.VerticalAlignment = VerticalAlignment.Center;
@@ -126,11 +126,11 @@ public sealed class DockWindow : Window
             _right.Children.Add(_sys);
         }
         StackPanel clockStack = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
-        _clock.Foreground = new SolidColorBrush(TEXT);
+        _clock.Foreground = new SolidColorBrush(text);
         _clock.FontSize = c.ClockSize;
         _clock.FontWeight = FontWeights.SemiBold;
         _clock.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-        _date.Foreground = new SolidColorBrush(ThemeEngine.WithAlpha(TEXT, 0.65));
+        _date.Foreground = new SolidColorBrush(ThemeEngine.WithAlpha(text, 0.65));
         _date.FontSize = c.ClockSize - 2.5;
         _date.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
         if (c.ShowClock)
@@ -237,10 +237,10 @@ public sealed class DockWindow : Window
         }
 
         _items.Children.Clear();
-        (Color _, Color ICON, Color TEXT, _) = ThemeEngine.ForModule("taskbar");
+        (Color _, Color accent, Color text, _) = ThemeEngine.ForModule("taskbar");
         foreach (Slot s in slots)
         {
-            _items.Children.Add(MakeItem(s, ICON, TEXT));
+            _items.Children.Add(MakeItem(s, accent, text));
         }
     }
 

@@ -10,24 +10,14 @@ public static class GlassHelper
 {
     public static bool Supported => Environment.OSVersion.Version.Build >= 22621;   // Windows 11 22H2+
 
-    /// <summary>Client window backdrop, as its DWMWA_SYSTEMBACKDROP_TYPE value.</summary>
-    public enum AccentMode { Off = 1, AcrylicBlur = 3 }
-
-    /// <summary>Dock backdrop, as its DWMWA_SYSTEMBACKDROP_TYPE value (the transient, acrylic backdrop).</summary>
-    public enum DwmblurbehindEffect { HostedBackdrop = 3 }
-
-    public static void Enable(Window w, AccentMode mode, bool dark) => Enable(w, (int)mode, dark);
-
-    public static void Enable(Window w, DwmblurbehindEffect effect, bool dark) => Enable(w, (int)effect, dark);
-
     public static void Enable(Window w, int backdrop, bool dark)
     {
         nint h = new WindowInteropHelper(w).Handle;
         if (h == nint.Zero) return;
         Dwm.SetInt(h, Dwm.DWMWA_USE_IMMERSIVE_DARK_MODE, dark ? 1 : 0);
-        if (!Supported || backdrop <= 1)
+        if (!Supported || backdrop <= Dwm.DWMSBT_NONE)
         {
-            Dwm.SetInt(h, Dwm.DWMWA_SYSTEMBACKDROP_TYPE, 1);     // DWMSBT_NONE clears glass
+            Dwm.SetInt(h, Dwm.DWMWA_SYSTEMBACKDROP_TYPE, Dwm.DWMSBT_NONE);     // clears glass
             return;
         }
         var src = System.Windows.Interop.HwndSource.FromHwnd(h);

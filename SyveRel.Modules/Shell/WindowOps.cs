@@ -65,11 +65,11 @@ public static class WindowOps
         { User32.SetWindowPos(h, System.IntPtr.Zero, target.Left, target.Top, target.Width, target.Height, User32.SWP_NOZORDER | User32.SWP_NOACTIVATE); return; }
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var timer = new DispatcherTimer(DispatcherPriority.Render) { Interval = System.TimeSpan.FromMilliseconds(15) };
-        int Ez(int a, int b, double e) => (int)System.Math.Round(a + (b - a) * e);
+        int Lerp(int a, int b, double e) => (int)System.Math.Round(a + (b - a) * e);
         timer.Tick += (_, _) =>
         {
             double p = System.Math.Min(1, sw.ElapsedMilliseconds / (double)ms), e = 1 - System.Math.Pow(1 - p, 3);
-            User32.SetWindowPos(h, System.IntPtr.Zero, Ez(from.Left, target.Left, e), Ez(from.Top, target.Top, e), Ez(from.Width, target.Width, e), Ez(from.Height, target.Height, e), User32.SWP_NOZORDER | User32.SWP_NOACTIVATE);
+            User32.SetWindowPos(h, System.IntPtr.Zero, Lerp(from.Left, target.Left, e), Lerp(from.Top, target.Top, e), Lerp(from.Width, target.Width, e), Lerp(from.Height, target.Height, e), User32.SWP_NOZORDER | User32.SWP_NOACTIVATE);
             if (p >= 1) timer.Stop();
         };
         timer.Start();

@@ -167,7 +167,7 @@ public sealed class WindowStylerModule : ClientModule
         if (Modules.Gaming.GameDetector.InGameLibrary(Kernel32.ProcessPath(User32.GetPid(h)) ?? "")) return true;
         var b = Dwm.FrameBounds(h);
         var mi = new MONITORINFOEX { cbSize = Marshal.SizeOf<MONITORINFOEX>() };
-        if (User32.GetMonitorInfoW(User32.MonitorFromWindow(h, 2), ref mi))
+        if (User32.GetMonitorInfoW(User32.MonitorFromWindow(h, User32.MONITOR_DEFAULTTONEAREST), ref mi))
         {
             var m = mi.rcMonitor;
             if (b.Left <= m.Left && b.Top <= m.Top && b.Right >= m.Right && b.Bottom >= m.Bottom) return true; // fullscreen/overlay

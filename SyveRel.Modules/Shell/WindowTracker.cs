@@ -58,7 +58,7 @@ public sealed class WindowTracker
     {
         User32.WinEventProc p = (_, evt, hwnd, idObject, _, _, _) =>
         {
-            if (idObject != 0) return;                          // window itself only
+            if (idObject != User32.OBJID_WINDOW) return;         // window itself only
             if (evt == User32.EVENT_OBJECT_NAMECHANGE && Windows.All(w => w.Hwnd != hwnd)) return;
             if (evt is EVENT_OBJECT_CREATE or User32.EVENT_OBJECT_SHOW or User32.EVENT_OBJECT_HIDE
                      && User32.GetAncestor(hwnd, User32.GA_ROOT) != hwnd) return;

@@ -27,25 +27,25 @@ public static class ThemeEngine
     public static readonly string[] Fonts =
         { "Segoe UI Variable Text", "Segoe UI", "Bahnschrift", "Cascadia Code", "Consolas", "Calibri", "Arial", "Verdana" };
 
-    /// <summary>İşletim sisteminde kurulu yazı tipleri (tek seferlik, tembel).</summary>
-    public static readonly Lazy<HashSet<string>> Fonts_Installed =
+    /// <summary>Fonts installed on the system (read once, lazily).</summary>
+    public static readonly Lazy<HashSet<string>> InstalledFonts =
         new(() => System.Windows.Media.Fonts.SystemFontFamilies.Select(f => f.Source)
             .ToHashSet(StringComparer.OrdinalIgnoreCase));
 
-    /// <summary>Seçili font yoksa sistemde olan ilk uygun yazı tipini verir.</summary>
+    /// <summary>The chosen font, or the first suitable installed one when it is missing.</summary>
     public static string FontOrFallback(string name)
     {
-        var installed = Fonts_Installed.Value;
+        var installed = InstalledFonts.Value;
         if (installed.Contains(name)) return name;
         return installed.Contains("Segoe UI Variable Text") ? "Segoe UI Variable Text" : "Segoe UI";
     }
 
-    /// <summary>Yalnız sistemde kurulu olanlar (ayarlardaki combo'da göster).</summary>
+    /// <summary>Only the installed ones (shown in the settings combo box).</summary>
     public static List<string> AvailableFonts() =>
-        Fonts.Where(f => Fonts_Installed.Value.Contains(f)).ToList();
+        Fonts.Where(f => InstalledFonts.Value.Contains(f)).ToList();
 
     public static string IconFont =>
-        Fonts_Installed.Value.Contains("Segoe Fluent Icons") ? "Segoe Fluent Icons" : "Segoe MDL2 Assets";
+        InstalledFonts.Value.Contains("Segoe Fluent Icons") ? "Segoe Fluent Icons" : "Segoe MDL2 Assets";
 
     public static Color C(string hex)
     {

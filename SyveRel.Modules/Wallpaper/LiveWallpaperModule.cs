@@ -155,7 +155,7 @@ public sealed class LiveWallpaperModule : ClientModule
         var result = new List<LiveScreen>();
         foreach (var a in list)
         {
-            IEnumerable<string> ids = !string.IsNullOrEmpty(a.MonitorId) ? new[] { a.MonitorId! } : mons.Select(m => m.DevicePath);
+            IEnumerable<string> ids = !string.IsNullOrEmpty(a.MonitorId) ? new[] { a.MonitorId } : mons.Select(m => m.DevicePath);
             foreach (var id in ids)
                 if (!result.Any(r => r.MonitorId == id)) result.Add(new LiveScreen { MonitorId = id, Path = a.Path });
         }
@@ -186,7 +186,7 @@ public sealed class LiveWallpaperModule : ClientModule
     public void SetVideo(string path, string monitorId)
     {
         var monitors = DesktopWallpaper.GetMonitors();
-        var targets = string.IsNullOrEmpty(monitorId) ? monitors.Select(m => m.DevicePath).ToList() : new List<string> { monitorId! };
+        var targets = string.IsNullOrEmpty(monitorId) ? monitors.Select(m => m.DevicePath).ToList() : new List<string> { monitorId };
         foreach (var t in targets)
         {
             var a = P.Live.Assignments.FirstOrDefault(x => x.MonitorId == t);

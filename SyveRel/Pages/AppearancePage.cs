@@ -148,7 +148,7 @@ public sealed class AppearancePage : PageBase
                 Ui.Text("   TEXT ", "TextDimBrush", "FontSmall"), Ui.ColorField(() => o.Text ?? theme.Text, v => o.Text = v, "theme"));
             colors.Margin = new Thickness(0, 6, 0, 8);
             // align labels to the fields
-            foreach (var child in ((Panel)colors).Children.OfType<TextBlock>()) child.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            foreach (var child in colors.Children.OfType<TextBlock>()) child.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             overrides.Children.Add(colors);
         }
         var overridesSection = Ui.Section("Per-module theme overrides", null, overrides);

@@ -29,7 +29,7 @@ public sealed class HomePage : PageBase
         var t = new Tile();
         var header = Ui.HStack(Ui.Icon(glyph, 13, "AccentBrush"),
             Ui.Text("  " + label.ToUpperInvariant(), "TextDimBrush", "FontSmall", FontWeights.SemiBold));
-        t.Value = Ui.Text("--", "TextBrush", "FontTitle", FontWeights.SemiBold) is TextBlock v ? v : null;
+        t.Value = Ui.Text("--", "TextBrush", "FontTitle", FontWeights.SemiBold);
         t.Value.Margin = new Thickness(0, 8, 0, 2);
         t.Sub = Ui.Text("", "TextFaintBrush", "FontSmall", null, true);
         var content = new StackPanel();
@@ -61,8 +61,8 @@ public sealed class HomePage : PageBase
         var rec = Ui.Text("", "TextBrush", "FontBase", null, true);
         void Refresh()
         {
-            var (a, s, pdm) = RecoveryJournal.Counts();
-            rec.Text = $"Journal: {a} active change(s) ({s} session, {pdm} persistent)  ·  Recovery tool: "
+            var (active, session, persistent) = RecoveryJournal.Counts();
+            rec.Text = $"Journal: {active} active change(s) ({session} session, {persistent} persistent)  ·  Recovery tool: "
                 + (System.IO.File.Exists(Paths.RecoveryExe) ? "installed" : "not found")
                 + $"  ·  Emergency Stop: {ConfigStore.Instance.Settings.EmergencyHotkey.Display()}"
                 + (mm.SafeMode ? "  ·  SAFE MODE" : "");

@@ -163,7 +163,7 @@ public sealed class LoginPage : PageBase
 
         var tag = new Border
         {
-            Background = new SolidColorBrush(Color.FromArgb((byte)192, 0, 0, 0)), CornerRadius = new CornerRadius(6),
+            Background = new SolidColorBrush(Color.FromArgb(192, 0, 0, 0)), CornerRadius = new CornerRadius(6),
             Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(12),
             HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
             Child = new TextBlock { Text = "PREVIEW - simulated, no input accepted", Foreground = Brushes.White, FontSize = 11, FontWeight = FontWeights.SemiBold }

@@ -33,7 +33,7 @@ public sealed class ProfilesPage : PageBase
             if (!active) actions.Children.Add(Ui.Btn("Activate", () => SwitchTo(n), "BtnAccent"));
             actions.Children.Add(Ui.Btn("Duplicate", () =>
                 {
-                    var copy = Interaction("Duplicate profile", n + " copy");
+                    var copy = PromptName("Duplicate profile", n + " copy");
                     if (copy.Length == 0) return;
                     if (ConfigStore.ListProfiles().Contains(copy, StringComparer.OrdinalIgnoreCase)) { Toast("A profile with that name exists", true); return; }
                     var clone = active ? JsonStore.Clone(store.Profile) : ConfigStore.LoadProfile(n);
@@ -43,7 +43,7 @@ public sealed class ProfilesPage : PageBase
                 }));
             actions.Children.Add(Ui.Btn("Rename", () =>
                 {
-                    var newName = Interaction("Rename profile", n);
+                    var newName = PromptName("Rename profile", n);
                     if (newName.Length > 0 && store.RenameProfile(n, newName)) App.I.Main?.Rebuild(); else if (newName.Length > 0) Toast("Rename failed (name taken?)", true);
                 }));
             actions.Children.Add(Ui.Btn("Reset", () =>
@@ -74,7 +74,7 @@ public sealed class ProfilesPage : PageBase
         var bar = Ui.Wrap(
             Ui.Btn("New profile", () =>
             {
-                var name = Interaction("New profile", "Profile " + (ConfigStore.ListProfiles().Count + 1));
+                var name = PromptName("New profile", "Profile " + (ConfigStore.ListProfiles().Count + 1));
                 if (name.Length == 0) return;
                 if (ConfigStore.ListProfiles().Contains(name, StringComparer.OrdinalIgnoreCase)) { Toast("A profile with that name exists", true); return; }
                 store.CreateProfile(Defaults.CreateProfile(name));
@@ -163,7 +163,7 @@ public sealed class ProfilesPage : PageBase
         Toast("Profile active: " + name, false);
     }
 
-    internal static string Interaction(string title, string initial)
+    internal static string PromptName(string title, string initial)
     {
         var w = new Window { Title = title, Width = 420, Height = 170, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = App.I.Main, ResizeMode = ResizeMode.NoResize };
         w.SetResourceReference(Control.BackgroundProperty, "BgBrush");

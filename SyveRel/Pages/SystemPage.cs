@@ -73,8 +73,7 @@ public sealed class SystemPage : PageBase
             syncing = false;
         });
         audio.Changed += OnChanged;
-        var unhook = new System.Action(() => audio.Changed -= OnChanged);
-        _unhook = unhook;
+        _unhook = () => audio.Changed -= OnChanged;
         _timer = new DispatcherTimer { Interval = System.TimeSpan.FromSeconds(3) };
         _timer.Tick += (_, _) => { if (!sessions.IsMouseOver) Sessions(); };
         _timer.Start();
@@ -96,7 +95,7 @@ public sealed class SystemPage : PageBase
             : Ui.Text("Unsupported", "TextDimBrush", "FontBase");
         var overlay = PowerService.CurrentOverlay();
         UIElement modePick = overlay.HasValue
-            ? Ui.Combo(PowerService.Overlays.Select(o => (o.Item1, o.Item2)),
+            ? Ui.Combo(PowerService.Overlays.Select(o => (o.Id, o.Name)),
                 () => overlay.Value,
                 id => Toast("Power mode: " + PowerService.SetOverlayMode(id)), width: 300)
             : Ui.Text("Unsupported on this system", "TextDimBrush", "FontBase");
@@ -160,7 +159,7 @@ public sealed class SystemPage : PageBase
             {
                 var kb = P.Keybinds[i];
                 int idx = i;
-                var actions = Ui.Combo(KeybindActions.All.Select(a => (a.Item1, a.Item2)),
+                var actions = Ui.Combo(KeybindActions.All.Select(a => (a.Id, a.Label)),
                     () => kb.Action,
                     v => { kb.Action = v; Ui.Changed("keybinds"); KbRows(); }, width: 220);
                 UIElement argBox = kb.Action == "launch"

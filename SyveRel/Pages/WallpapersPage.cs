@@ -280,7 +280,7 @@ public sealed class WallpapersPage : PageBase
         bar.Margin = new Thickness(0, 4, 0, 6);
         _body.Children.Add(bar);
 
-        _body.Children.Add(Ui.Note("Source: Wikimedia Commons (freely licensed media, official API). " + CommonsClient.SectionQuery(_exSection, _query).Item3 +
+        _body.Children.Add(Ui.Note("Source: Wikimedia Commons (freely licensed media, official API). " + CommonsClient.SectionQuery(_exSection, _query).Note +
             ". Licence and author are shown for every file and stored with downloads. Nothing is downloaded until you choose to.",
             _exSection == "Popular" ? Ui.Pill.Warn : Ui.Pill.Info));
 
@@ -417,11 +417,11 @@ public sealed class WallpapersPage : PageBase
                 kind: "BtnGhost", glyph: "\uE774", tip: "Opens the file's Wikimedia Commons page (licence and author details) in your browser"),
             cancel);
 
-        var meta2 = Ui.Text($"{it.Width} x {it.Height}  ·  {it.Mime}  ·  {(it.Size > 0 ? (it.Size / 1_048_576.0).ToString("0.0") + " MB" : "")}", "TextDimBrush");
+        var details = Ui.Text($"{it.Width} x {it.Height}  ·  {it.Mime}  ·  {(it.Size > 0 ? (it.Size / 1_048_576.0).ToString("0.0") + " MB" : "")}", "TextDimBrush");
         var author = Ui.Text($"Author: {(string.IsNullOrEmpty(it.Author) ? "see source page" : it.Author)}   ·   Licence: {it.License}{(it.AttributionRequired ? "  (attribution required)" : "")}", "TextBrush", "FontSmall");
         var bg = new Border { Child = img, CornerRadius = new CornerRadius(10), ClipToBounds = true, Margin = new Thickness(0, 0, 0, 12), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         _body.Children.Add(Ui.Card(bg, Ui.Text(it.DisplayTitle, "TextBrush", "FontHeader", FontWeights.SemiBold),
-            meta2, author, row, progress, status));
+            details, author, row, progress, status));
     }
 
     // ---------------- Static settings ----------------

@@ -21,26 +21,26 @@ public sealed class WindowsPage : PageBase
         { (null, "Unchanged"), (0, "Windows default"), (2, "Rounded"), (3, "Small rounded"), (1, "Square") };
     static readonly (int? V, string L)[] Backdrops =
         { (null, "Unchanged"), (1, "None"), (2, "Mica"), (3, "Acrylic"), (4, "Tabbed") };
-    static readonly (bool? V, string L)[] Tri =
+    static readonly (bool? V, string L)[] DarkModes =
         { (null, "Unchanged"), (true, "Dark"), (false, "Light") };
-    static readonly (bool? V, string L)[] TopTri =
+    static readonly (bool? V, string L)[] TopmostModes =
         { (null, "Unchanged"), (true, "Always on top"), (false, "Normal") };
 
-    static string? Nn(string s) => string.IsNullOrWhiteSpace(s) ? null : s;
+    static string? NullIfBlank(string s) => string.IsNullOrWhiteSpace(s) ? null : s;
 
     FrameworkElement RuleEditor(WindowStyleRule r) => new StackPanel().With(p =>
     {
         p.Children.Add(Ui.Row("Enabled", null, Ui.Toggle(() => r.Enabled, v => r.Enabled = v, "windows")));
         p.Children.Add(Ui.Row("Border uses theme accent", null, Ui.Toggle(() => r.BorderUsesAccent, v => r.BorderUsesAccent = v, "windows")));
-        p.Children.Add(Ui.Row("Border colour", "Ignored when accent is used. 'none' hides the border", Ui.Input(() => r.BorderColor ?? "", v => r.BorderColor = Nn(v), "windows", width: 120)));
-        p.Children.Add(Ui.Row("Title bar colour", "Hex, empty = unchanged", Ui.Input(() => r.CaptionColor ?? "", v => r.CaptionColor = Nn(v), "windows", width: 120)));
-        p.Children.Add(Ui.Row("Title text colour", "Hex, empty = unchanged", Ui.Input(() => r.TextColor ?? "", v => r.TextColor = Nn(v), "windows", width: 120)));
-        p.Children.Add(Ui.Row("Dark / light frame", null, Ui.Combo(Tri, () => r.DarkMode, v => r.DarkMode = v, "windows")));
+        p.Children.Add(Ui.Row("Border colour", "Ignored when accent is used. 'none' hides the border", Ui.Input(() => r.BorderColor ?? "", v => r.BorderColor = NullIfBlank(v), "windows", width: 120)));
+        p.Children.Add(Ui.Row("Title bar colour", "Hex, empty = unchanged", Ui.Input(() => r.CaptionColor ?? "", v => r.CaptionColor = NullIfBlank(v), "windows", width: 120)));
+        p.Children.Add(Ui.Row("Title text colour", "Hex, empty = unchanged", Ui.Input(() => r.TextColor ?? "", v => r.TextColor = NullIfBlank(v), "windows", width: 120)));
+        p.Children.Add(Ui.Row("Dark / light frame", null, Ui.Combo(DarkModes, () => r.DarkMode, v => r.DarkMode = v, "windows")));
         p.Children.Add(Ui.Row("Corners", null, Ui.Combo(Corners, () => r.Corner, v => r.Corner = v, "windows")));
         p.Children.Add(Ui.Row("Backdrop", "Only visible in apps with transparent backgrounds", Ui.Combo(Backdrops, () => r.Backdrop, v => r.Backdrop = v, "windows")));
         p.Children.Add(Ui.Row("Opacity", "100% = unchanged; may not work with GPU-composited apps",
             Ui.Slider(20, 100, 1, () => r.Opacity ?? 100, v => r.Opacity = v >= 100 ? null : (int)v, v => $"{v:0}%", "windows")));
-        p.Children.Add(Ui.Row("Always On Top", null, Ui.Combo(TopTri, () => r.Topmost, v => r.Topmost = v, "windows")));
+        p.Children.Add(Ui.Row("Always On Top", null, Ui.Combo(TopmostModes, () => r.Topmost, v => r.Topmost = v, "windows")));
     });
 
     public override FrameworkElement Build()

@@ -246,7 +246,7 @@ public static class SelfTest
         var detector = mm.Get<GameDetector>("gaming");
         detector.Evaluate();
         await Task.Delay(1500);
-        var g1 = mm.Mode;
+        var modeDuring = mm.Mode;
         var liveSuspended = mm.Get("wallpaper.live").Suspended;
         var hudSuspended = mm.Get("hud").Suspended;
         var hostDuring = Process.GetProcessesByName("CyvenixWallpaper").Length;
@@ -266,9 +266,9 @@ public static class SelfTest
         mm.SetEnabled("hud", false);
         mm.SetEnabled("gaming", false);
 
-        var ok = g1 == PerfMode.Gaming && liveSuspended && hudSuspended && hostBefore >= 1 && hostDuring == 0
+        var ok = modeDuring == PerfMode.Gaming && liveSuspended && hudSuspended && hostBefore >= 1 && hostDuring == 0
                  && liveRunningAfter && hudRunningAfter && hostAfter >= 1;
-        return Check(ok, $"game mode={g1}; live wallpaper suspended={liveSuspended} (host processes {hostBefore} -> {hostDuring}), HUD suspended={hudSuspended}; after game: live running={liveRunningAfter} (hosts {hostAfter}), HUD running={hudRunningAfter}");
+        return Check(ok, $"game mode={modeDuring}; live wallpaper suspended={liveSuspended} (host processes {hostBefore} -> {hostDuring}), HUD suspended={hudSuspended}; after game: live running={liveRunningAfter} (hosts {hostAfter}), HUD running={hudRunningAfter}");
     }
 
     static Task<(string, string)> Profile()
