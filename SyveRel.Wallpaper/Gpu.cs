@@ -3,7 +3,6 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using SyveRel.Core.Ipc;
-using __Format = Vortice.DXGI.Format;
 
 namespace SyveRel.Wallpaper;
 

@@ -102,7 +102,7 @@ namespace SyveRel.Wallpaper
                 renderThread.Start();
 
                 _fgProc = (_, _, _, _, _, _, _) => { UpdateCoverage(); };
-                _fgHook = User32.SetWinEventHook(3, 3, nint.Zero, _fgProc, 0, 0, 0);
+                _fgHook = User32.SetWinEventHook(EVENT_SYSTEM_FOREGROUND, EVENT_SYSTEM_FOREGROUND, nint.Zero, _fgProc, 0, 0, WINEVENT_OUTOFCONTEXT);
 
                 SetTimer(_msgWnd, 1, 2000, nint.Zero); // safety-net reconciliation tick
 
@@ -294,8 +294,8 @@ namespace SyveRel.Wallpaper
                         bool inset = r.Left <= mon.Rect.Left && r.Top <= mon.Rect.Top &&
                                      r.Right >= mon.Rect.Right && r.Bottom >= mon.Rect.Bottom;
                         var work = new MONITORINFOEX { cbSize = Marshal.SizeOf<MONITORINFOEX>() };
-                        var mon2 = MonitorFromWindow(fg, 2);
-                        bool sameWork = GetMonitorInfoW(mon2, ref work) &&
+                        var fgMonitor = MonitorFromWindow(fg, MONITOR_DEFAULTTONEAREST);
+                        bool sameWork = GetMonitorInfoW(fgMonitor, ref work) &&
                                         work.rcMonitor.Left == mon.Rect.Left && work.rcMonitor.Top == mon.Rect.Top;
                         cover = inset || (sameWork && IsZoomed(fg));
                     }
@@ -461,8 +461,8 @@ namespace SyveRel.Wallpaper
                 lpszClassName = "DrabeTroHost",
             };
             _msgClass = RegisterClassExW(ref wc);
-            var wc2 = wc; wc2.lpszClassName = "CyvenixLiveWallpaper"; wc2.hbrBackground = GetStockObject(4); // BLACK_BRUSH
-            _screenClass = RegisterClassExW(ref wc2);
+            var screenWc = wc; screenWc.lpszClassName = "CyvenixLiveWallpaper"; screenWc.hbrBackground = GetStockObject(4); // BLACK_BRUSH
+            _screenClass = RegisterClassExW(ref screenWc);
 
             _msgWnd = CreateWindowExW(Exw.TOOLWINDOW, "DrabeTroHost", "DrabeTroHost", 0, 0, 0, 0, 0, nint.Zero, nint.Zero, wc.hInstance, nint.Zero);
             WTSRegisterSessionNotification(_msgWnd, 0);
@@ -489,8 +489,8 @@ namespace SyveRel.Wallpaper
                     ApplyConfig(_cfg, force: true);
                     return nint.Zero;
                 case WM_WTSSESSION_CHANGE:
-                    if (w.ToInt32() == (int)WTS.SESSION_LOCK) { _locked = true; PauseSources(); }
-                    else if (w.ToInt32() == (int)WTS.SESSION_UNLOCK) { _locked = false; if (!_commandPause) ResumeSources(); }
+                    if (w.ToInt32() == WTS.SESSION_LOCK) { _locked = true; PauseSources(); }
+                    else if (w.ToInt32() == WTS.SESSION_UNLOCK) { _locked = false; if (!_commandPause) ResumeSources(); }
                     SendStatus(); Wake.Set(); return 0;
                 case WM_POWERBROADCAST:
                     if (w.ToInt32() == (int)PBT_POWERSETTINGCHANGE)

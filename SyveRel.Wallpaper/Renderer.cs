@@ -3,7 +3,6 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using SyveRel.Core.Ipc;
-using __Format = Vortice.DXGI.Format;
 
 namespace SyveRel.Wallpaper;
 
@@ -31,7 +30,7 @@ internal class Screen : IDisposable
         _w = Math.Max(1, w); _h = Math.Max(1, h);
         var sc = new SwapChainDescription1
         {
-            Width = (uint)_w, Height = (uint)_h, Format = __Format.B8G8R8A8_UNorm, BufferCount = 2,
+            Width = (uint)_w, Height = (uint)_h, Format = Format.B8G8R8A8_UNorm, BufferCount = 2,
             BufferUsage = Usage.RenderTargetOutput, SampleDescription = new SampleDescription(1, 0),
             Scaling = Scaling.Stretch, SwapEffect = SwapEffect.FlipDiscard, AlphaMode = AlphaMode.Ignore
         };
@@ -52,7 +51,7 @@ internal class Screen : IDisposable
         _frameTex = _gpu.Device.CreateTexture2D(new Texture2DDescription
         {
             Width = (uint)fw, Height = (uint)fh, MipLevels = 1, ArraySize = 1,
-            Format = __Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
+            Format = Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default, BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource
         });
         _frameSrv = _gpu.Device.CreateShaderResourceView(_frameTex);
@@ -60,7 +59,7 @@ internal class Screen : IDisposable
         _mipTex = _gpu.Device.CreateTexture2D(new Texture2DDescription
         {
             Width = (uint)fw, Height = (uint)fh, MipLevels = (uint)_mipLevels, ArraySize = 1,
-            Format = __Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
+            Format = Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default, BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource,
             MiscFlags = ResourceOptionFlags.GenerateMips
         });

@@ -36,7 +36,7 @@ internal sealed class VideoSource : IFrameSource
         {
             case MediaEngineEvent.Error:
                 Error = "Playback error (codec not supported?): " +
-                        ((MediaEngineErr)(int)param1.ToUInt32()) + " 0x" + param2.ToString("X8");
+                        ((MediaEngineErr)param1.ToUInt32()) + " 0x" + param2.ToString("X8");
                 SyveRel.Core.Log.Warn("Live wallpaper: " + Error);
                 break;
             case MediaEngineEvent.LoadedMetadata:
