@@ -32,7 +32,7 @@ internal static class Program {
 
         var agg = new Dictionary<int, (string App, int Frames, double Ms)>();
         var hist = new Dictionary<int, Queue<(DateTime T, int Frames, double Ms)>>();   // rolling 5 s window per PID
-        var sw2 = Stopwatch.StartNew();
+        var reportTimer = Stopwatch.StartNew();
         var head = _pm.StandardOutput.ReadLine();
         if (head == null) { sw.WriteLine("ERR " + _pm.StandardError.ReadToEnd().Trim()); return 6; }
         var cols = head.Split(',');
@@ -49,20 +49,20 @@ internal static class Program {
                 if (!int.TryParse(f[iPid], out var pid) || !double.TryParse(f[iMs], NumberStyles.Float, CultureInfo.InvariantCulture, out var ms) || ms <= 0) continue;
                 var (app, n, sum) = agg.GetValueOrDefault(pid, (f[iApp], 0, 0));
                 agg[pid] = (app, n + 1, sum + ms);
-                if (sw2.ElapsedMilliseconds >= 250) {
+                if (reportTimer.ElapsedMilliseconds >= 250) {
                     var now = DateTime.UtcNow;
-                    foreach (var (pid2, agg2) in agg) {
-                        if (agg2.Frames == 0 || agg2.Ms <= 0) continue;
+                    foreach (var (id, sample) in agg) {
+                        if (sample.Frames == 0 || sample.Ms <= 0) continue;
                         // Push to history.
-                        if (!hist.TryGetValue(pid2, out var q)) hist[pid2] = q = new();
-                        q.Enqueue((now, agg2.Frames, agg2.Ms));
+                        if (!hist.TryGetValue(id, out var q)) hist[id] = q = new();
+                        q.Enqueue((now, sample.Frames, sample.Ms));
                         while (q.Count > 0 && (now - q.Peek().T).TotalSeconds > 5) q.Dequeue();
-                        double fps    = agg2.Frames * 1000.0 / agg2.Ms;
+                        double fps    = sample.Frames * 1000.0 / sample.Ms;
                         double avgFps = q.Sum(x => x.Frames) * 1000.0 / q.Sum(x => x.Ms);
-                        sw.WriteLine($"{{\"pid\":{pid2},\"app\":\"{agg2.App.Replace("\\", "\\\\").Replace("\"", "'")}\",\"fps\":{fps.ToString("0.0", CultureInfo.InvariantCulture)},\"avgFps\":{avgFps.ToString("0.0", CultureInfo.InvariantCulture)},\"frameTimeMs\":{(agg2.Ms / agg2.Frames).ToString("0.00", CultureInfo.InvariantCulture)},\"time\":\"{now:O}\"}}");
+                        sw.WriteLine($"{{\"pid\":{id},\"app\":\"{sample.App.Replace("\\", "\\\\").Replace("\"", "'")}\",\"fps\":{fps.ToString("0.0", CultureInfo.InvariantCulture)},\"avgFps\":{avgFps.ToString("0.0", CultureInfo.InvariantCulture)},\"frameTimeMs\":{(sample.Ms / sample.Frames).ToString("0.00", CultureInfo.InvariantCulture)},\"time\":\"{now:O}\"}}");
                     }
                     agg.Clear();
-                    sw2.Restart();
+                    reportTimer.Restart();
                 }
             }
         } catch (IOException) { }
