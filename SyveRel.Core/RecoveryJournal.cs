@@ -44,6 +44,7 @@ public static class RecoveryJournal
         try
         {
             try { owned = mx.WaitOne(5000); } catch (AbandonedMutexException) { owned = true; }
+            if (!owned) throw new TimeoutException("The recovery journal is locked by another process.");
             var file = JsonStore.Read<JournalFile>(Paths.JournalFile) ?? new JournalFile();
             var (result, save) = action(file);
             if (save)

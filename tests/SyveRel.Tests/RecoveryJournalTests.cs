@@ -53,4 +53,27 @@ public class RecoveryJournalTests
         Assert.Equal(count, RecoveryJournal.Counts().active);
         RecoveryJournal.MarkRestored(first.Id, "cleanup");
     }
+
+    [Fact]
+    public void A_change_is_refused_while_another_process_holds_the_journal_lock()
+    {
+        using var held = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        var holder = new Thread(() =>
+        {
+            using var mx = new Mutex(false, "Local\\SyveRel.Journal");
+            mx.WaitOne();
+            held.Set();
+            release.Wait();
+            mx.ReleaseMutex();
+        });
+        holder.Start();
+        held.Wait();
+        try
+        {
+            Assert.Throws<TimeoutException>(() => RecoveryJournal.Begin("test.locked", "t", JournalScope.Session, new()));
+        }
+        finally { release.Set(); holder.Join(); }
+        Assert.DoesNotContain(RecoveryJournal.Snapshot(), e => e.Kind == "test.locked");
+    }
 }
