@@ -76,6 +76,8 @@ public static class RecoveryEngine
             DesktopHost.Repaint();
             handled = true;
         }
+        if (Process.GetProcessesByName("CyvenixWallpaper").Any(p => p.Id != Environment.ProcessId && p.Id != ExcludePid))
+            throw new InvalidOperationException("the live wallpaper process could not be stopped");
         RecoveryJournal.MarkRestored(e.Id, "live wallpaper stopped");
         return "Live wallpaper stopped";
     }
