@@ -10,7 +10,7 @@ namespace SyveRel.Modules.Experience;
 /// <summary>
 /// Plays a GIF by compositing its frames with each frame's delay — the browser-style version,
 /// not the frame-zero poster. Frames are composited once into full-size premultiplied images
-/// (honouring restore-to-background disposal), decoded at a width cap so a big monitor doesn't
+/// (honouring restore-to-background and restore-to-previous disposal), decoded at a width cap so a big monitor doesn't
 /// hold full 4K frames, and swapped on a DispatcherTimer at each frame's own pace.
 /// </summary>
 public sealed class GifAnimator
@@ -59,9 +59,23 @@ public sealed class GifAnimator
             rtb.Render(vis);
             rtb.Freeze();
             _frames.Add((rtb, delay));
-            // Disposal 2 = restore to background (start next frame clean);
-            // otherwise the composited frame is the base for the next one.
-            keep = disposal == 2 ? null : rtb;
+            // Disposal 2 = restore the frame's rectangle to background (transparent) for the next frame;
+            // 3 = restore to previous (the base stays as it was); otherwise the composited frame is the base.
+            if (disposal == 2)
+            {
+                var bg = new DrawingVisual();
+                using (var dc = bg.RenderOpen())
+                {
+                    dc.PushTransform(new ScaleTransform(scale, scale));
+                    dc.PushClip(new CombinedGeometry(GeometryCombineMode.Exclude, new RectangleGeometry(new Rect(0, 0, fullW, fullH)),
+                        new RectangleGeometry(new Rect(left, top, frm.PixelWidth, frm.PixelHeight))));
+                    dc.DrawImage(rtb, new Rect(0, 0, fullW, fullH));
+                }
+                keep = new RenderTargetBitmap(rtb.PixelWidth, rtb.PixelHeight, 96, 96, PixelFormats.Pbgra32);
+                keep.Render(bg);
+                keep.Freeze();
+            }
+            else if (disposal != 3) keep = rtb;
         }
         target.Source = _frames.Count > 0 ? _frames[0].frame : null;
     }
