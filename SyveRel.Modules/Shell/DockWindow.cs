@@ -546,6 +546,7 @@ public sealed class DockWindow : Window
             return;
         }
         _hidden = true;
+        _root.BeginAnimation(OpacityProperty, null); // the slide-in animation would hold the opacity at 1
         _root.Opacity = 0.02;
         Reposition();
     }
