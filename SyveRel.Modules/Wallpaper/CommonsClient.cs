@@ -64,7 +64,7 @@ public static class CommonsClient
     public static async Task<CommonsPage> SearchAsync(string section, string userQuery, int offset, CancellationToken ct)
     {
         var (search, sort, _) = SectionQuery(section, userQuery);
-        var url = $"{Api}?action=query&format=json&formatversion=2&generator=search&gsrnamespace=6&gsrlimit=30&gsroffset={offset}" +
+        var url = $"{Api}?action=query&format=json&formatversion=2&generator=search&gsrnamespace=6&gsrlimit=30&gsroffset={offset}&gsrinfo=totalhits" +
                   $"&gsrsearch={Uri.EscapeDataString(search)}" + (sort is not null ? "&gsrsort=" + sort : "") +
                   "&prop=imageinfo&iiprop=url|size|mime|extmetadata&iiurlwidth=480&iiextmetadatafilter=Artist|LicenseShortName|LicenseUrl|AttributionRequired&maxlag=5";
         using var resp = await Http.GetAsync(url, ct);
@@ -77,6 +77,8 @@ public static class CommonsClient
         var root = doc.RootElement;
         if (root.TryGetProperty("continue", out var cont) && cont.TryGetProperty("gsroffset", out var off))
             next = off.GetInt32();
+        if (root.TryGetProperty("query", out var query) && query.TryGetProperty("searchinfo", out var searchInfo) && searchInfo.TryGetProperty("totalhits", out var hits))
+            totalHits = hits.GetInt32();
 
         if (root.TryGetProperty("query", out var queryEl) && queryEl.TryGetProperty("pages", out var pages))
         {
