@@ -36,7 +36,9 @@ public class OverlayWindow : Window
                                     | User32.WS_EX_NOACTIVATE | User32.WS_EX_TRANSPARENT);
         };
         MouseLeftButtonDown += (_, e) => { if (_dragMode) { DragMove(); Moved?.Invoke(Left, Top); } };
-        Modules.Gaming.GameDetector.GameChanged += _ => Dispatcher.BeginInvoke(ReassertTopmost);
+        Action<string?> onGame = _ => Dispatcher.BeginInvoke(ReassertTopmost);
+        Modules.Gaming.GameDetector.GameChanged += onGame;
+        Closed += (_, _) => Modules.Gaming.GameDetector.GameChanged -= onGame;
     }
 
     public void ReassertTopmost()
