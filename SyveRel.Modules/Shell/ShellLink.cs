@@ -8,16 +8,17 @@ public static partial class ShellLink
 {
     public static string? Target(string lnk)
     {
+        IShellLinkW? sl = null;
         try
         {
-            var sl = (IShellLinkW)(object)new CShellLink();
+            sl = (IShellLinkW)(object)new CShellLink();
             ((IPersistFile)(object)sl).Load(lnk, 0);
             var sb = new System.Text.StringBuilder(1024);
             sl.GetPath(sb, sb.Capacity, 0, 0);
-            Marshal.ReleaseComObject(sl);
             return sb.Length > 0 ? sb.ToString() : null;
         }
         catch { return null; }
+        finally { if (sl != null) Marshal.ReleaseComObject(sl); }
     }
 
     /// <summary>CLSID_ShellLink.</summary>
