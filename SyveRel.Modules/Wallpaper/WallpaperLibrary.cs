@@ -148,7 +148,7 @@ public sealed class WallpaperLibrary
 
                 if (item.Width == 0)
                 {
-                    var d = BitmapDecoder.Create(new Uri(item.Path), BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
+                    var d = BitmapDecoder.Create(new Uri(item.Path), BitmapCreateOptions.DelayCreation, BitmapCacheOption.OnLoad);
                     item.Width = d.Frames[0].PixelWidth;
                     item.Height = d.Frames[0].PixelHeight;
                 }
