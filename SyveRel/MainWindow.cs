@@ -242,7 +242,7 @@ public sealed class MainWindow : Window
                          app.CrashedLastTime ? "The previous session ended unexpectedly; client-managed changes were restored." : "Safe mode was requested.";
             var wrap = new StackPanel();
             wrap.Children.Add(Ui.Note("SAFE MODE - " + why + " Advanced visual modules (live wallpaper, taskbar, window styling, HUD, FPS, intro) were not started. Your settings are unchanged.", Ui.Pill.Warn));
-            var b = Ui.Btn("Start them now", () => { ModuleManager.Instance.SafeMode = false; ModuleManager.Instance.StartEnabled(); ShowBannersClear(); Toast("Modules started"); }, "BtnAccent");
+            var b = Ui.Btn("Start them now", () => { ModuleManager.Instance.SafeMode = false; ModuleManager.Instance.StartEnabled(); ShowBanners(); Toast("Modules started"); }, "BtnAccent");
             b.Margin = new Thickness(0, 8, 0, 0); b.HorizontalAlignment = HorizontalAlignment.Left;
             wrap.Children.Add(b);
             _banners.Children.Add(wrap);
