@@ -66,6 +66,8 @@ public sealed class WallpapersPage : PageBase
     private void Render()
     {
         _cts?.Cancel();
+        _unsub?.Invoke();
+        _unsub = null;
         _body.Children.Clear();
         switch (_tab)
         {
@@ -401,7 +403,8 @@ public sealed class WallpapersPage : PageBase
             Ui.Btn("Favourite", async () =>
             {
                 var w = await Ensure();
-                if (w != null && !_lib.IsFavourite(w.Id)) _lib.ToggleFavourite(w.Id);
+                if (w == null) return;
+                if (!_lib.IsFavourite(w.Id)) _lib.ToggleFavourite(w.Id);
                 Toast("Added to favourites", false);
             }, glyph: "\uE734"),
             Ui.Btn("Fullscreen preview", () =>
