@@ -76,7 +76,7 @@ public sealed class ProfilesPage : PageBase
             {
                 var name = PromptName("New profile", "Profile " + (ConfigStore.ListProfiles().Count + 1));
                 if (name.Length == 0) return;
-                if (ConfigStore.ListProfiles().Contains(name, StringComparer.OrdinalIgnoreCase)) { Toast("A profile with that name exists", true); return; }
+                if (ConfigStore.ListProfiles().Contains(ConfigStore.SafeName(name), StringComparer.OrdinalIgnoreCase)) { Toast("A profile with that name exists", true); return; }
                 store.CreateProfile(Defaults.CreateProfile(name));
                 App.I.Main?.Rebuild();
             }, "BtnAccent", "\uE710"),
@@ -125,16 +125,18 @@ public sealed class ProfilesPage : PageBase
                     previewHost.Children.Add(Ui.Wrap(
                         Ui.Btn("Import and activate", () =>
                         {
-                            if (ConfigStore.ListProfiles().Contains(nameBox.Text.Trim(), StringComparer.OrdinalIgnoreCase)) { Toast("A profile with that name exists", true); return; }
-                            var profile = ProfilePackage.Apply(pv, nameBox.Text.Trim());
-                            store.CreateProfile(profile);
+                            if (ConfigStore.ListProfiles().Contains(ConfigStore.SafeName(nameBox.Text), StringComparer.OrdinalIgnoreCase)) { Toast("A profile with that name exists", true); return; }
+                            Profile profile;
+                            try { profile = ProfilePackage.Apply(pv, nameBox.Text.Trim()); store.CreateProfile(profile); }
+                            catch (Exception ex) { Toast("Import failed: " + ex.Message, true); return; }
                             SwitchTo(profile.Name);
                         }, "BtnAccent"),
                         Ui.Btn("Import only", () =>
                         {
-                            if (ConfigStore.ListProfiles().Contains(nameBox.Text.Trim(), StringComparer.OrdinalIgnoreCase)) { Toast("A profile with that name exists", true); return; }
-                            var profile = ProfilePackage.Apply(pv, nameBox.Text.Trim());
-                            store.CreateProfile(profile);
+                            if (ConfigStore.ListProfiles().Contains(ConfigStore.SafeName(nameBox.Text), StringComparer.OrdinalIgnoreCase)) { Toast("A profile with that name exists", true); return; }
+                            Profile profile;
+                            try { profile = ProfilePackage.Apply(pv, nameBox.Text.Trim()); store.CreateProfile(profile); }
+                            catch (Exception ex) { Toast("Import failed: " + ex.Message, true); return; }
                             App.I.Main?.Rebuild();
                             Toast("Imported " + profile.Name, false);
                         }),
