@@ -33,7 +33,7 @@ internal sealed class GifSource : IFrameSource
         _gpu = gpu;
         _decoder = _wic.CreateDecoderFromFileName(path, System.IO.FileAccess.Read);
         _frames = _decoder.FrameCount;
-        var meta = _decoder.MetadataQueryReader;
+        using var meta = _decoder.MetadataQueryReader;
         Width = Read(meta, "/logscrdesc/Width", 0);
         Height = Read(meta, "/logscrdesc/Height", 0);
         if (Width <= 0 || Height <= 0)
@@ -86,7 +86,7 @@ internal sealed class GifSource : IFrameSource
         else if (prevD == 3) Buffer.BlockCopy(_previous, 0, _canvas, 0, _canvas.Length);
 
         using WIC.IWICBitmapFrameDecode f = _decoder.GetFrame((uint)i);
-        var meta = f.MetadataQueryReader;
+        using var meta = f.MetadataQueryReader;
         int left = Read(meta, "/imgdesc/Left", 0);
         int top = Read(meta, "/imgdesc/Top", 0);
         delayMs = Read(meta, "/grctlext/Delay", 10) * 10;

@@ -15,7 +15,7 @@ public struct MetadataValue
     public object? Value;
 }
 
-public sealed class IWICMetadataQueryReader(DirectN.IWICMetadataQueryReader native)
+public sealed class IWICMetadataQueryReader(DirectN.IWICMetadataQueryReader native) : IDisposable
 {
     /// <summary>The GIF keys the host reads are VT_UI1, VT_UI2 and VT_BOOL values; a missing key throws.</summary>
     public MetadataValue GetMetadataByName(string name)
@@ -40,6 +40,8 @@ public sealed class IWICMetadataQueryReader(DirectN.IWICMetadataQueryReader nati
             PWSTR.Dispose(ref key);
         }
     }
+
+    public void Dispose() => ((ComObject)(object)native).FinalRelease();
 }
 
 public class IWICBitmapSource(DirectN.IWICBitmapSource native) : IDisposable
