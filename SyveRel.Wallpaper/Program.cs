@@ -120,7 +120,7 @@ namespace SyveRel.Wallpaper
             catch (Exception ex)
             {
                 Log.Error("Wallpaper host failed", ex);
-                Console.WriteLine("{\"error\":\"" + ex.Message.Replace("\"", "'") + "\"}");
+                Console.WriteLine("{\"error\":" + System.Text.Json.JsonSerializer.Serialize(ex.Message) + "}");
                 return 1;
             }
             finally

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
@@ -47,5 +48,19 @@ public class LivePipeTests
     {
         Assert.Null(LivePipe.Parse<LiveMessage>("{\"cmd\": \"config\", \"config\": {"));
         Assert.Null(LivePipe.Parse<LiveStatus>("not json"));
+    }
+
+    [Fact]
+    public void The_host_prints_its_test_result_as_one_line_of_JSON_even_when_it_fails()
+    {
+        // Here the host cannot reach Direct3D, so its --test run ends in the error line.
+        var psi = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "CyvenixWallpaper.dll"), "--test", "missing.gif", "--seconds", "1"])
+        { RedirectStandardOutput = true, RedirectStandardError = true };
+        using var host = Process.Start(psi)!;
+        var line = host.StandardOutput.ReadLine();
+        host.WaitForExit(30000);
+
+        using var json = JsonDocument.Parse(line!);
+        Assert.Equal(JsonValueKind.Object, json.RootElement.ValueKind);
     }
 }
