@@ -243,14 +243,15 @@ namespace SyveRel.Wallpaper
                     rc.Left, rc.Top, rc.Width, rc.Height,
                     SWP.NOACTIVATE | (_desktop.Layout == DesktopLayout.Windows11Child ? 0u : SWP.NOZORDER) | SWP.SHOWWINDOW);
 
+                IFrameSource? source = null;
                 try
                 {
-                    var source = kind == MediaKind.Gif ? new GifSource(_gpu, sc.Path, cfg) : (IFrameSource)new VideoSource(_gpu, sc.Path, cfg);
+                    source = kind == MediaKind.Gif ? new GifSource(_gpu, sc.Path, cfg) : (IFrameSource)new VideoSource(_gpu, sc.Path, cfg);
                     var screen = new TaggedScreen(_gpu, hwnd, sc.MonitorId, rc.Width, rc.Height, source, sc.Path)
                     { Status = "Playing" };
                     lock (Screens) Screens.Add(screen);
                 }
-                catch (Exception ex) { Log.Error("Creating live screen failed", ex); DestroyWindow(hwnd); }
+                catch (Exception ex) { Log.Error("Creating live screen failed", ex); source?.Dispose(); DestroyWindow(hwnd); }
             }
             UpdateCoverage();
         }
