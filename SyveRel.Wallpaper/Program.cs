@@ -265,7 +265,7 @@ namespace SyveRel.Wallpaper
         }
 
         private static void PauseSources() { foreach (var s in Screens) { try { s.Source.Pause(); } catch { } } }
-        private static void ResumeSources() { foreach (var s in Screens) if (!s.Paused) { try { s.Source.Resume(); } catch { } } }
+        private static void ResumeSources() { if (_locked || _displayOff || _onBatteryPause || _commandPause) return; foreach (var s in Screens) if (!s.Paused) { try { s.Source.Resume(); } catch { } } }
 
         /// <summary>
         /// A screen is covered when the current foreground window spans that monitor, or is
@@ -323,7 +323,7 @@ namespace SyveRel.Wallpaper
             if (s.Paused == paused) return;
             s.Paused = paused;
             s.Status = paused ? "Paused (covered by a maximised/fullscreen window)" : "Playing";
-            try { if (paused) s.Source.Pause(); else if (!_commandPause && !_locked && !_displayOff) s.Source.Resume(); } catch { }
+            try { if (paused) s.Source.Pause(); else if (!_commandPause && !_locked && !_displayOff && !_onBatteryPause) s.Source.Resume(); } catch { }
             SendStatus();
         }
 
