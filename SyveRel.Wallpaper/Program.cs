@@ -320,7 +320,7 @@ namespace SyveRel.Wallpaper
 
         private static void SetScreenPaused(Screen s, bool paused)
         {
-            if (s.Paused == paused) return;
+            if (s.Paused == paused || s.Status.StartsWith("Error")) return; // a screen paused by a render error stays paused
             s.Paused = paused;
             s.Status = paused ? "Paused (covered by a maximised/fullscreen window)" : "Playing";
             try { if (paused) s.Source.Pause(); else if (!_commandPause && !_locked && !_displayOff && !_onBatteryPause) s.Source.Resume(); } catch { }
