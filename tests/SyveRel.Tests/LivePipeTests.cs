@@ -53,7 +53,7 @@ public class LivePipeTests
     [Fact]
     public void The_host_prints_its_test_result_as_one_line_of_JSON_even_when_it_fails()
     {
-        // Here the host cannot reach Direct3D, so its --test run ends in the error line.
+        // Without Windows the host cannot start, so here its --test run ends in the error line.
         var psi = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "CyvenixWallpaper.dll"), "--test", "missing.gif", "--seconds", "1"])
         { RedirectStandardOutput = true, RedirectStandardError = true };
         using var host = Process.Start(psi)!;
